@@ -1,0 +1,7 @@
+using UnityEngine;
+
+/// <summary>
+/// Has no members; it can be added to objects as a marker component.
+/// </summary>
+public class TweenCallback : MonoBehaviour {
+}
