@@ -294,7 +294,7 @@ public class ActivationScript : MonoBehaviour
 
 #region Direct mode switching method calls
 
-	public void SwitchTo3dView( GameObject go )
+	public void SwitchTo3dView( GameObject go = null )
 	{
 		SwitchToMode( m_previousInteractive3dMode );
 	}
@@ -319,7 +319,7 @@ public class ActivationScript : MonoBehaviour
 		SwitchToMode( Mode.Menu_ActiveProjectMediaView );
 	}
 
-	public void SwitchToPreviousMenuMode( GameObject go )
+	public void SwitchToPreviousMenuMode( GameObject go = null )
 	{
 		SwitchToMode( m_previousMenuMode );
 	}
@@ -349,7 +349,7 @@ public class ActivationScript : MonoBehaviour
 
 #endregion
 
-	public void SwitchToBecomeVip( GameObject go )
+	public void SwitchToBecomeVip( GameObject go = null )
 	{
 		SwitchToMode( Mode.Menu_BecomeVip );
 	}
@@ -563,7 +563,7 @@ public class ActivationScript : MonoBehaviour
 			StartCoroutine( CheckCompatibility() );
 		});
 
-		CheckConnectivity( AttemptSignIn );
+		CheckConnectivity( Application.isWebPlayer ? (Action)delegate{ StartCoroutine( AttemptSignInWebgl( null ) ); } : AttemptSignIn );
 		// OnApplicationPause ignores resume events until this flag is set, so the start-up checks
 		// do not run twice.
 		startDone = true;

@@ -18,4 +18,20 @@ public class RsNguiUtils {
 
         label.text = txt;
     }
+
+    /// <summary>
+    /// Clones the component's GameObject under the same parent with the same local pose, names the
+    /// clone and returns the clone's component of the same type.
+    /// </summary>
+    public static T CloneComponent<T>(T component, string name) where T : Component {
+        if (component == null) { return null; }
+        Transform original = component.transform;
+        GameObject clone = (GameObject)UnityEngine.Object.Instantiate(original.gameObject);
+        clone.name = name;
+        clone.transform.parent = original.parent;
+        clone.transform.localPosition = original.localPosition;
+        clone.transform.localRotation = original.localRotation;
+        clone.transform.localScale = original.localScale;
+        return clone.GetComponent<T>();
+    }
 }

@@ -620,10 +620,10 @@ namespace DbScene
             // Each side unit with no positive floor area is attached to the smallest positive-area
             // unit that contains it, the innermost enclosing room. A unit contained by none stays
             // unattached.
-            foreach (var outsideSide in m_outsideSideUnits)
+            foreach (SideUnit outsideSide in m_outsideSideUnits)
             {
                 SideUnit minInside = null;
-                foreach (var inside in m_insideSideUnits)
+                foreach (SideUnit inside in m_insideSideUnits)
                 {
                     if (inside.Contains(outsideSide))
                     {

@@ -62,8 +62,8 @@ namespace DbScene
         {
             // The finalizer runs on the garbage collector's thread at an unknown time. P1 and P2
             // are null here if ExtractData never ran.
-            P1.DetachLine(this);
-            P2.DetachLine(this);
+            if (P1 != null) P1.DetachLine(this);
+            if (P2 != null) P2.DetachLine(this);
         }
 
         /// <summary>

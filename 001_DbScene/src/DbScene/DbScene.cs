@@ -1,5 +1,4 @@
 using UnityEngine;
-using ArcSubDiv;
 namespace DbScene
 {
     public enum ColorType

@@ -1,10 +1,10 @@
-using Thor.Utilities;
+using static DbScene.Utils;
 using System.Collections.Generic;
 using System;
 using UnityEngine;
 
-using XMLMiniReader = Thor.Utilities.XmlMiniReaderLib.XMLMiniReader;
-using XMLNode = Thor.Utilities.XmlMiniReaderLib.XMLMiniReader.XMLNode;
+using XMLMiniReader;
+using XMLNode = XMLMiniReader.XMLNode;
 
 namespace DbScene
 {
