@@ -6,7 +6,7 @@ using UnityEngine;
 public partial class Host
 {
 	static readonly string[] Localized = { "SignIn", "SignOut", "Back", "Cancel", "Continue", "OK", "Levels", "Language", "ClearCache" };
-	static readonly Type Lbl = typeof(UILabel), Spr = typeof(UISprite), Cam = typeof(Camera), Btn = typeof(BoxCollider);
+	static readonly Type Spr = typeof(UISprite), Cam = typeof(Camera), Btn = typeof(BoxCollider);
 
 	/// The 640 wide list entries of the menus, as prefabs (DynamicList clones them).
 	void ListItemPrefab(string name, bool useTexture)
@@ -104,7 +104,7 @@ public partial class Host
 		Set(C<Localization>("Localization"), "languages", Languages(), "startingLanguage", "English");
 
 		// 3D: lights, the fly camera-controller, the first-person controller and its camera, the
-		// two figures and their follow camera.
+		// two figures and the third-person camera.
 		Obj("3D Root", typeof(InitializeSettings));
 		Obj("3D Root/DirLight", typeof(Light)).transform.localEulerAngles = new Vector3(50f, 30f, 0f);
 		C<Light>("3D Root/DirLight").type = LightType.Directional;
@@ -209,6 +209,10 @@ public partial class Host
 			}
 		}
 
+		// Woken in this order: the languages (asked for at once), the 3D controllers, the load object
+		// (its bundle loader is watched by the item counters), the 2D root (ActivationScript wants
+		// its menu panels awake and active), then ActivationScript. What needs ActivationScript when
+		// it wakes (overlays, list panels) is hidden at rest and wakes later.
 		return new[] { "Localization", "3D Root", "LoadObject", "2D Root", "ActivationObject" };
 	}
 
@@ -348,8 +352,9 @@ public partial class Host
 		Obj("Light", typeof(Light));
 		Controller("LoadObject", 45f, 20f, 70f, Cam, typeof(NavWheel), typeof(NavSlider), typeof(FlyLook), typeof(BundleLoader), typeof(LoadProduct), typeof(UploadData));
 		G("LoadObject").tag = "MainCamera";
+		// Products are small: the orbit may come down to half a metre above their centre.
 		Set(C<FlyLook>("LoadObject"), "m_cameraTransform", G("LoadObject").transform, "m_lightTransform", G("Light").transform,
-			"m_deltaLightEuler", new Vector3(50f, 30f, 0f));
+			"m_deltaLightEuler", new Vector3(50f, 30f, 0f), "m_minHeight", 0.5f);
 		return new[] { "Light", "LoadObject" };
 	}
 

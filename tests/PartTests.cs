@@ -44,3 +44,24 @@ public class PartTests
 		Assert.Equal("E7", new RsException("outer", new Exception("inner"), "E7").Code);
 	}
 }
+
+// The XML reader's path rules, as the own code writes its paths.
+public class XmlReaderTests
+{
+	[Fact]
+	public void PathsReachTextNamesAttributesAndListsAndMissingGivesNull()
+	{
+		XMLMiniReader.XMLNode root = XMLMiniReader.XMLParser.Parse(
+			"<LEVEL_DETAILS v=\"2\"><LEVEL_KEY>k1</LEVEL_KEY><WALL>a</WALL><WALL>b</WALL></LEVEL_DETAILS>");
+		Assert.Equal("k1", root.GetValue("LEVEL_DETAILS>0>LEVEL_KEY>0>_text"));
+		Assert.Equal("LEVEL_DETAILS", root.GetValue("LEVEL_DETAILS>0>_name"));
+		Assert.Equal("2", root.GetValue("LEVEL_DETAILS>0>@v"));
+		XMLMiniReader.XMLNodeList walls = root.GetNodeList("LEVEL_DETAILS>0>WALL");
+		Assert.Equal(2, walls.Count);
+		Assert.Equal("b", walls[1].GetValue("_text"));
+		Assert.Null(root.GetValue("LEVEL_DETAILS>0>WALL>2>_text"));
+		Assert.Null(root.GetNode("LEVEL_DETAILS>0>DOOR>0"));
+		Assert.Null(root.GetValue("LEVEL_DETAILS>0>WALL>x>_text"));
+		Assert.Null(XMLMiniReader.XMLParser.Parse("<A><B></A>"));
+	}
+}

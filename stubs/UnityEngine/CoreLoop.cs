@@ -133,6 +133,8 @@ namespace UnityEngine
 			Time.Reset();
 			RenderSettings.Reset();
 			QualitySettings.Reset();
+			Input.Reset();
+			Caching.CleanCache();
 		}
 	}
 

@@ -498,8 +498,9 @@ namespace UnityEngine
 		public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
 		public bool Contains(Vector3 p)
 		{
-			Vector3 a = min, b = max;
-			return p.x >= a.x && p.y >= a.y && p.z >= a.z && p.x <= b.x && p.y <= b.y && p.z <= b.z;
+			// Measured from the centre, so an infinite extent (an opened-up side) still contains.
+			Vector3 d = p - center, e = extents;
+			return Math.Abs(d.x) <= e.x && Math.Abs(d.y) <= e.y && Math.Abs(d.z) <= e.z;
 		}
 		public bool Intersects(Bounds o)
 		{

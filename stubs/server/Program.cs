@@ -19,8 +19,9 @@
 //   public/...          files by the path after the host: projects/*.xml (sent gzipped),
 //                       profiles/ID.xml (also service=get_profile&id=ID), images/*.png
 //   received/           what the log-upload service receives (or the folder VIEWER_RECEIVED names)
-// Rules: a sign-in issues a token; 3 wrong passwords in a row for an e-mail, or a user marked
-// COOLDOWN, give error 17017 for CooldownSeconds (60). Errors: 17001 wrong e-mail or password,
+// Rules: a sign-in issues a token (logout ends it). The 3rd wrong password in a row for an e-mail
+// starts a cooldown: every sign-in of that e-mail gets 17017 for CooldownSeconds (60); a user
+// marked COOLDOWN always gets 17017. Errors: 17001 wrong e-mail or password,
 // 17003 no valid token, 17005 social login refused, 17009 private project of another user,
 // 17010 unknown project, item or profile, 17000 unknown service. VIEWER_COMPAT (full|limited|none)
 // answers every version with that status.
