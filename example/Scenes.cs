@@ -15,7 +15,8 @@ public partial class Host
 		item.GetComponent<BoxCollider>().size = new Vector3(600f, 100f, 1f);
 		Obj(name + "/Background", Spr);
 		Obj(name + "/Texture", typeof(UITexture)).transform.localScale = new Vector3(80f, 80f, 1f);
-		Label(name + "/Label", "");
+		// A label's scale is its font size (24 px), which FitTextIntoLabel measures against its line width.
+		Label(name + "/Label", "").transform.localScale = new Vector3(24f, 24f, 1f);
 		Obj(name + "/Icon", Spr);
 		Set(item.GetComponent<ListItemScript>(), "m_useTexture", useTexture, "m_iconType", ListItemScript.IconTypeEnum.Check,
 			"m_background", name + "/Background", "m_texture", name + "/Texture", "m_label", name + "/Label", "m_icon", name + "/Icon");
@@ -51,7 +52,7 @@ public partial class Host
 	/// slider, and the menu button.
 	void Overlay3d(string path, bool mobile)
 	{
-		Obj("!" + path, typeof(Overlay3dControls));
+		Obj(path, typeof(Overlay3dControls));
 		Obj(path + "/Nav", typeof(NavControls));
 		Objs(path + "/Nav", "Up Down Left Right Center");
 		Obj(path + "/Modes", typeof(ModeControls));
@@ -97,6 +98,10 @@ public partial class Host
 		ListItemPrefab("ListItem", false);
 		ListItemPrefab("ProjectItem", true);
 
+		// The overlays' mode buttons start before ActivationScript (whose Start hides the overlays
+		// until a 3D view), so they see the first switch to a 3D view. The roots keep their order.
+		foreach (string r in new[] { "ActivationObject", "Localization", "3D Root", "LoadObject" }) Obj(r);
+		foreach (string o in new[] { "Overlay3d", "Overlay3dMobile" }) Obj("2D Root/" + o + "/Modes", typeof(ModeControls));
 		Obj("ActivationObject", typeof(ActivationScript));
 
 		// Language texts
@@ -211,8 +216,9 @@ public partial class Host
 
 		// Woken in this order: the languages (asked for at once), the 3D controllers, the load object
 		// (its bundle loader is watched by the item counters), the 2D root (ActivationScript wants
-		// its menu panels awake and active), then ActivationScript. What needs ActivationScript when
-		// it wakes (overlays, list panels) is hidden at rest and wakes later.
+		// its menu panels awake and active), then ActivationScript. All are active before the first
+		// Awake, so the overlays find ActivationScript and see its first layout; the list panels are
+		// hidden at rest and wake when shown.
 		return new[] { "Localization", "3D Root", "LoadObject", "2D Root", "ActivationObject" };
 	}
 
@@ -274,6 +280,9 @@ public partial class Host
 		Set(C<XmlListLoader>("Menus/Projects"), "m_listType", UrlManager.ListType.UserProjectList, "m_dynamicListTarget", "Menus/Projects",
 			"m_loadLevelTarget", "LoadObject", "m_loadingSign", "Projects/Loading", "m_noprojectsSign", "Projects/NoProjects",
 			"m_errorSign", "Projects/Error", "m_cancelLoadButton", "Projects/Cancel");
+		// The sign-in and sign-out buttons also let the project list load again (their button messages),
+		// so the next account gets its own list.
+		foreach (string b in new[] { "SignIn/Button", "NoProject/Buttons/SignOut" }) OnClick(b, go => C<XmlListLoader>("Menus/Projects").AllowReload());
 		ListMenu(M + "/Levels", typeof(LevelListGetter), "Levels", "%NAME%", "ListItem");
 		Set(C<LevelListGetter>("Menus/Levels"), "m_loadLevel", "LoadObject", "m_activationScript", "ActivationObject");
 		ListMenu(M + "/Languages", typeof(LanguageListGetter), "Language", null, "ListItem");

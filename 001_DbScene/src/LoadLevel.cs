@@ -478,6 +478,7 @@ public class LoadLevel : MonoBehaviour
 					{
 						ResetProgLocks("Not SignedIn, not allowed to view 3D walk");
 						m_activationScript.SwitchToMode(ActivationScript.Mode.Menu_NotSignedIn);
+						yield break;
 					}
 				}
 				else if(err.Code == "17010")

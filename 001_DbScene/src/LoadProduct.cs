@@ -191,7 +191,7 @@ public class LoadProduct : MonoBehaviour
                 {
                     // Only one displayed object at a time: the previous clone is destroyed before
                     // the new one is made.
-                    Destroy(m_currentClone);
+                    DestroyImmediate(m_currentClone);
                 }
                 m_currentClone = (GameObject)Instantiate(itmGo);
                 if (m_currentClone != null)
@@ -225,7 +225,7 @@ public class LoadProduct : MonoBehaviour
                 // Remove current previous instance
                 if (m_currentClone != null)
                 {
-                    Destroy(m_currentClone);
+                    DestroyImmediate(m_currentClone);
                 }
                 // A material is previewed on a unit sphere at the origin of _WholeScene.
                 m_currentClone = GameObject.CreatePrimitive(PrimitiveType.Sphere);

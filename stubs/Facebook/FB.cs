@@ -1,5 +1,5 @@
 // Stand-in for the social-login SDK (`Facebook.Unity`). No network: the signed-in account comes
-// from the setting VIEWER_FB_ACCOUNT as `id|name|token`; unset means the user cancels the login.
+// from the setting VIEWER_FB_ACCOUNT as `id|name|token[|email]`; unset means the user cancels the login.
 // Callbacks run at once.
 using System.Collections.Generic;
 using System.Text.Json;
@@ -79,8 +79,8 @@ namespace Facebook.Unity
 			if (callback != null) callback(result);
 		}
 
-		/// Answers "me" (any fields) with the signed-in account's id, name and token_for_business (its
-		/// token); an empty part of the setting leaves that field out. Other queries get an error.
+		/// Answers "me" (any fields) with the signed-in account's id, name, token_for_business (its
+		/// token) and email; an empty part of the setting leaves that field out. Other queries get an error.
 		public static void API(string query, HttpMethod method, FacebookDelegate<IGraphResult> callback = null, IDictionary<string, string> formData = null)
 		{
 			var result = new Result();
@@ -93,6 +93,7 @@ namespace Facebook.Unity
 				result.Set("id", account[0]);
 				result.Set("name", account[1]);
 				result.Set("token_for_business", account[2]);
+				result.Set("email", account[3]);
 			}
 			if (callback != null) callback(result);
 		}
@@ -102,8 +103,8 @@ namespace Facebook.Unity
 			string s = System.Environment.GetEnvironmentVariable("VIEWER_FB_ACCOUNT");
 			if (s == null) return null;
 			string[] parts = s.Split('|');
-			string[] account = new string[3];
-			for (int i = 0; i < 3; ++i) account[i] = i < parts.Length ? parts[i] : "";
+			string[] account = new string[4];
+			for (int i = 0; i < 4; ++i) account[i] = i < parts.Length ? parts[i] : "";
 			return account;
 		}
 

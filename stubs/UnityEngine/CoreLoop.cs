@@ -107,6 +107,14 @@ namespace UnityEngine
 			}
 		}
 
+		/// <summary>Activates scene roots as a scene load does: all of them are active (found by Find)
+		/// before the first Awake runs; then each root's objects wake, root by root in the order given.</summary>
+		public static void LoadScene(params GameObject[] roots)
+		{
+			foreach (var r in roots) r.m_activeSelf = true;
+			foreach (var r in roots) Engine.RefreshHierarchy(r);
+		}
+
 		/// <summary>Calls the named method (with <paramref name="arg"/> when it takes one) on every active behaviour.</summary>
 		public static void SendToAll(string message, object arg)
 		{

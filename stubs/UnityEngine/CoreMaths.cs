@@ -486,33 +486,32 @@ namespace UnityEngine
 
 	public struct Bounds : IEquatable<Bounds>
 	{
-		Vector3 m_center, m_extents;
-		public Bounds(Vector3 center, Vector3 size) { m_center = center; m_extents = size * 0.5f; }
-		public Vector3 center { get { return m_center; } set { m_center = value; } }
-		public Vector3 extents { get { return m_extents; } set { m_extents = value; } }
-		public Vector3 size { get { return m_extents * 2f; } set { m_extents = value * 0.5f; } }
-		public Vector3 min { get { return m_center - m_extents; } set { SetMinMax(value, max); } }
-		public Vector3 max { get { return m_center + m_extents; } set { SetMinMax(min, value); } }
-		public void SetMinMax(Vector3 min, Vector3 max) { m_extents = (max - min) * 0.5f; m_center = min + m_extents; }
+		// Kept as its corners, so a side opened up to infinity leaves the other corner as it was.
+		Vector3 m_min, m_max;
+		public Bounds(Vector3 center, Vector3 size) { m_min = center - size * 0.5f; m_max = center + size * 0.5f; }
+		public Vector3 center { get { return (m_min + m_max) * 0.5f; } set { Vector3 e = extents; SetMinMax(value - e, value + e); } }
+		public Vector3 extents { get { return (m_max - m_min) * 0.5f; } set { Vector3 c = center; SetMinMax(c - value, c + value); } }
+		public Vector3 size { get { return m_max - m_min; } set { extents = value * 0.5f; } }
+		public Vector3 min { get { return m_min; } set { m_min = value; } }
+		public Vector3 max { get { return m_max; } set { m_max = value; } }
+		public void SetMinMax(Vector3 min, Vector3 max) { m_min = min; m_max = max; }
 		public void Encapsulate(Vector3 p) { SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p)); }
 		public void Encapsulate(Bounds b) { Encapsulate(b.min); Encapsulate(b.max); }
 		public bool Contains(Vector3 p)
 		{
-			// Measured from the centre, so an infinite extent (an opened-up side) still contains.
-			Vector3 d = p - center, e = extents;
-			return Math.Abs(d.x) <= e.x && Math.Abs(d.y) <= e.y && Math.Abs(d.z) <= e.z;
+			return p.x >= m_min.x && p.y >= m_min.y && p.z >= m_min.z && p.x <= m_max.x && p.y <= m_max.y && p.z <= m_max.z;
 		}
 		public bool Intersects(Bounds o)
 		{
 			Vector3 a = min, b = max, c = o.min, d = o.max;
 			return a.x <= d.x && b.x >= c.x && a.y <= d.y && b.y >= c.y && a.z <= d.z && b.z >= c.z;
 		}
-		public static bool operator ==(Bounds a, Bounds b) { return a.m_center == b.m_center && a.m_extents == b.m_extents; }
+		public static bool operator ==(Bounds a, Bounds b) { return a.m_min == b.m_min && a.m_max == b.m_max; }
 		public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
-		public bool Equals(Bounds o) { return m_center.Equals(o.m_center) && m_extents.Equals(o.m_extents); }
+		public bool Equals(Bounds o) { return m_min.Equals(o.m_min) && m_max.Equals(o.m_max); }
 		public override bool Equals(object o) { return o is Bounds b && Equals(b); }
-		public override int GetHashCode() { return m_center.GetHashCode() ^ (m_extents.GetHashCode() << 2); }
-		public override string ToString() { return "Center: " + m_center + ", Extents: " + m_extents; }
+		public override int GetHashCode() { return m_min.GetHashCode() ^ (m_max.GetHashCode() << 2); }
+		public override string ToString() { return "Center: " + center + ", Extents: " + extents; }
 	}
 
 	public struct Color : IEquatable<Color>

@@ -86,6 +86,9 @@ namespace UnityEngine
 						if (Directory.Exists(Path.Combine(d.FullName, "001_DbScene"))) return Path.Combine(d.FullName, "001_DbScene", "src");
 					}
 				}
+				// The build's own repository (tests run from an output folder outside it).
+				foreach (var m in typeof(Application).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false).Cast<System.Reflection.AssemblyMetadataAttribute>())
+					if (m.Key == "DataPath" && Directory.Exists(m.Value)) return Path.GetFullPath(m.Value);
 				return Directory.GetCurrentDirectory();
 			}
 		}

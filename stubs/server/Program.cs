@@ -382,6 +382,9 @@ public sealed class StandInServer : IDisposable
 				}
 			}
 		}
+		// The build's own data folder (tests run from an output folder outside the repository).
+		foreach (var m in typeof(StandInServer).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false).Cast<System.Reflection.AssemblyMetadataAttribute>())
+			if (m.Key == "DataDir" && File.Exists(Path.Combine(m.Value, "users.xml"))) return Path.GetFullPath(m.Value);
 		return null;
 	}
 

@@ -56,9 +56,19 @@ namespace DbScene
                          List<List<Vector3>> cutterSurfaces, bool supportCutOutSurf)
             : this(type, name, material, uvOffset, face)
         {
+            Vector3 winding = Utils.CalculateNormalVector(face, false);
             if (cutterSurfaces != null && supportCutOutSurf)
+            {
+                // Like holes, cutters wind against the face. They are turned in place: DbWall
+                // builds the hole insides from the same lists afterwards and faces them by it.
+                foreach (var cutter in cutterSurfaces)
+                {
+                    if (cutter != null && Vector3.Dot(Utils.CalculateNormalVector(cutter, false), winding) > 0)
+                        cutter.Reverse();
+                }
                 m_holes.AddRange(cutterSurfaces);
-            m_normal = Utils.CalculateNormalVector(face, true) * (flip ? -1f : 1f);
+            }
+            m_normal = winding.normalized * (flip ? -1f : 1f);
             SetAxes(m_normal, out m_axisU, out m_axisV);
         }
 
