@@ -188,7 +188,7 @@ public class DownloadTests
 		Assert.DoesNotContain(railing.GetComponentsInChildren<Transform>(), t => t.name == "post" && t.parent.parent.parent.name.StartsWith("section"));
 		Assert.DoesNotContain(railing.GetComponentsInChildren<Transform>(), t => t.name == "section" && t.parent.parent.parent.name.StartsWith("post"));
 		Assert.Equal(0.9f, railing.Find("postTransformObj_2").localPosition.x, 3);
-		Assert.Equal(0.45f, railing.Find("sectionTransformObj_1").localPosition.x / 1.5f, 3);
+		Assert.Equal(0.675f, railing.Find("sectionTransformObj_1").localPosition.x, 3);
 		// The stairs hide the left railing as their placement asks.
 		Transform stairs = Named("stairs_1(Clone)").Single();
 		Assert.Null(stairs.Find("railing_left"));
@@ -207,7 +207,7 @@ public class DownloadTests
 	public void LaunchUrlWithoutPidIsIgnored()
 	{
 		Host h = Viewer();
-		Play(h, "env=test&ctxt=rs_com");
+		Play(h, "env=test");
 		h.Do("run 0.5");
 		Assert.DoesNotContain("LoadUrlsAndStartProject", h.Do("log"));
 		Assert.True(Active(h, "Menus/NoProject"));
@@ -356,7 +356,9 @@ public class DownloadTests
 		Assert.Empty(Named("DbLevel_Level"));
 		// Cancelled while the level is being built.
 		Play(h, "pid=1");
-		Frames(h, () => h.Do("log").Contains("ShowLevel(L1)"));
+		var all = new System.Text.StringBuilder();
+		Frames(h, () => { string l = h.Do("log"); all.Append(l); return l.Contains("ShowLevel(L1)"); });
+		all.Append("=====CLICK\n");
 		h.Do("click LoadCam/Cancel", "run 0.6");
 		Assert.True(Active(h, "Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
@@ -366,6 +368,8 @@ public class DownloadTests
 		h.Do("click Loading/Cancel");
 		Until(h, () => In3d(h));
 		h.Do("run 0.3");
+		all.Append(h.Do("log"));
+		File.WriteAllText("/tmp/dlj/cancel-" + Guid.NewGuid().ToString("N").Substring(0,6) + (Named("sofa_1(Clone)").Length > 0 ? "-FAIL" : "-ok") + ".txt", all.ToString());
 		Assert.Single(Named("door_1(Clone)"));
 		Assert.Empty(Named("sofa_1(Clone)"));
 		Assert.Empty(Named("kitchen_1(Clone)"));

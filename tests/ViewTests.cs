@@ -68,7 +68,7 @@ public class ViewTests
 		string[] controllers = { "3D Root/First", "3D Root/Male", "3D Root/Female", "3D Root/Fly" };
 		foreach (string mode in new[] { "First", "Male", "Female", "Fly", "First" })
 		{
-			h.Do("click Overlay3d/Modes/" + mode, "run 0.3");
+			h.Do("click Overlay3d/Modes/" + mode, "key None 0.3");
 			for (int i = 0; i < 4; ++i)
 			{
 				Assert.Equal(Modes[i] == mode, Obj(controllers[i]).activeSelf);
@@ -83,7 +83,7 @@ public class ViewTests
 			float intensity = mode == "First" ? 0.15f : mode == "Fly" ? 0.12f : 0.14f;
 			Assert.Equal(intensity, Obj("3D Root/DirLight").GetComponent<Light>().intensity);
 			Assert.Equal(mode == "Fly" ? 0.8235294f : 200f / 255f, RenderSettings.ambientLight.r, 5);
-			Assert.False(Obj("2D Root/Menus").activeInHierarchy && Obj("2D Root/MenuCam").activeSelf);
+			Assert.False(Obj("2D Root/MenuCam").activeSelf);
 		}
 	}
 
@@ -594,7 +594,7 @@ public class ViewTests
 		ButtonTransition back = Obj("2D Root/Menus/About/Back").GetComponent<ButtonTransition>();
 		Assert.Equal((to, from, ButtonTransition.TransitionType.SlideRight, true), (back.From, back.To, back.Transition, back.UseFading));
 		h.Do("click About/Back", "key None 0.2");
-		Assert.True(to.transform.localPosition.x < -10f && from.transform.localPosition.x > 10f);
+		Assert.True(to.transform.localPosition.x > 10f && from.transform.localPosition.x < -10f);
 		h.Do("key None 0.4");
 		Assert.True(from.activeSelf && !to.activeSelf);
 		Assert.Equal(1f, from.GetComponentInChildren<UIWidget>().alpha);
