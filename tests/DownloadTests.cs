@@ -325,13 +325,14 @@ public class DownloadTests
 	public void FixturesAndMaterialsAreInBeforeTheLevelShowsAndTheBarOnlyMovesForward()
 	{
 		Host h = Viewer();
+		Caching.CleanCache();	// a first start: no bundle is cached yet
 		Play(h, "pid=1");
 		float last = 0f;
-		UISlider bar = GameObject.Find("2D Root/LoadCam/Progress").GetComponent<UISlider>();
+		UISlider bar = GameObject.Find("2D Root").transform.Find("LoadCam/Progress").GetComponent<UISlider>();
 		for (int i = 0; i < 150 && !Active(h, "2D Root/Loading"); ++i)
 		{
 			h.Do("run 0.001");
-			Assert.True(bar.sliderValue >= last, "the bar went back");
+			Assert.True(bar.sliderValue >= last, "the bar went back from " + last + " to " + bar.sliderValue);
 			last = bar.sliderValue;
 		}
 		// The frame the level shows in: doors, windows and stairs are placed, furniture not yet.
@@ -356,20 +357,17 @@ public class DownloadTests
 		Assert.Empty(Named("DbLevel_Level"));
 		// Cancelled while the level is being built.
 		Play(h, "pid=1");
-		var all = new System.Text.StringBuilder();
-		Frames(h, () => { string l = h.Do("log"); all.Append(l); return l.Contains("ShowLevel(L1)"); });
-		all.Append("=====CLICK\n");
+		Frames(h, () => h.Do("log").Contains("ShowLevel(L1)"));
 		h.Do("click LoadCam/Cancel", "run 0.6");
 		Assert.True(Active(h, "Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
-		// A new start is not held back; the furniture button stops the remaining bundles.
+		// A new start is not held back; the furniture button stops the bundles not yet cached.
+		Caching.CleanCache();
 		Play(h, "pid=1");
 		Frames(h, () => Active(h, "2D Root/Loading"));
 		h.Do("click Loading/Cancel");
 		Until(h, () => In3d(h));
 		h.Do("run 0.3");
-		all.Append(h.Do("log"));
-		File.WriteAllText("/tmp/dlj/cancel-" + Guid.NewGuid().ToString("N").Substring(0,6) + (Named("sofa_1(Clone)").Length > 0 ? "-FAIL" : "-ok") + ".txt", all.ToString());
 		Assert.Single(Named("door_1(Clone)"));
 		Assert.Empty(Named("sofa_1(Clone)"));
 		Assert.Empty(Named("kitchen_1(Clone)"));
