@@ -10,31 +10,20 @@ namespace Facebook.Unity
 	public delegate void HideUnityDelegate(bool isUnityShown);
 	public delegate void FacebookDelegate<T>(T result) where T : IResult;
 
-	public enum HttpMethod { GET, POST, DELETE }
+	public enum HttpMethod { GET }
 
 	public interface IResult
 	{
 		string Error { get; }
 		IDictionary<string, object> ResultDictionary { get; }
-		string RawResult { get; }
-		bool Cancelled { get; }
 	}
 
 	public interface ILoginResult : IResult
 	{
-		AccessToken AccessToken { get; }
 	}
 
 	public interface IGraphResult : IResult
 	{
-	}
-
-	public class AccessToken
-	{
-		public AccessToken(string tokenString, string userId) { TokenString = tokenString; UserId = userId; }
-		public string TokenString { get; private set; }
-		public string UserId { get; private set; }
-		public static AccessToken CurrentAccessToken { get; internal set; }
 	}
 
 	public static class FB
@@ -55,7 +44,6 @@ namespace Facebook.Unity
 		public static void LogOut()
 		{
 			sLoggedIn = false;
-			AccessToken.CurrentAccessToken = null;
 		}
 
 		/// Signs in the account of the setting (with its token as access token, none when that part is
@@ -72,9 +60,7 @@ namespace Facebook.Unity
 			else
 			{
 				sLoggedIn = true;
-				AccessToken.CurrentAccessToken = account[2].Length > 0 ? new AccessToken(account[2], account[0]) : null;
-				result.AccessToken = AccessToken.CurrentAccessToken;
-				if (result.AccessToken != null) result.Set("access_token", account[2]);
+				result.Set("access_token", account[2]);
 			}
 			if (callback != null) callback(result);
 		}
@@ -124,7 +110,6 @@ namespace Facebook.Unity
 
 			public string Error { get; set; }
 			public bool Cancelled { get; set; }
-			public AccessToken AccessToken { get; set; }
 			public IDictionary<string, object> ResultDictionary { get { return mDict; } }
 			public string RawResult { get { return JsonSerializer.Serialize(mDict); } }
 

@@ -43,21 +43,12 @@ public class UIEventListener : MonoBehaviour
 {
 	public delegate void VoidDelegate(GameObject go);
 	public delegate void BoolDelegate(GameObject go, bool state);
-	public delegate void VectorDelegate(GameObject go, Vector2 delta);
 
-	public VoidDelegate onSubmit;
 	public VoidDelegate onClick;
-	public BoolDelegate onHover;
 	public BoolDelegate onPress;
-	public BoolDelegate onSelect;
-	public VectorDelegate onDrag;
 
-	void OnSubmit() { if (onSubmit != null) onSubmit(gameObject); }
 	void OnClick() { if (onClick != null) onClick(gameObject); }
-	void OnHover(bool isOver) { if (onHover != null) onHover(gameObject, isOver); }
 	void OnPress(bool isPressed) { if (onPress != null) onPress(gameObject, isPressed); }
-	void OnSelect(bool selected) { if (onSelect != null) onSelect(gameObject, selected); }
-	void OnDrag(Vector2 delta) { if (onDrag != null) onDrag(gameObject, delta); }
 
 	/// Finds the listener on go, adding one when there is none.
 	public static UIEventListener Get(GameObject go)
@@ -120,14 +111,12 @@ public class UISlider : MonoBehaviour
 	public delegate void OnValueChange(float val);
 
 	public OnValueChange onValueChange;
-	public GameObject eventReceiver;
-	public string functionName = "OnSliderChange";
 	// Stand-in: the slider's length in pixels, for drags.
 	public Vector2 fullSize = new Vector2(100f, 20f);
 
 	[SerializeField] float rawValue = 1f;
 
-	/// Clamped to 0..1; a change calls onValueChange and sends functionName to eventReceiver.
+	/// Clamped to 0..1; a change calls onValueChange.
 	public float sliderValue
 	{
 		get { return rawValue; }
@@ -137,8 +126,6 @@ public class UISlider : MonoBehaviour
 			if (v == rawValue) return;
 			rawValue = v;
 			if (onValueChange != null) onValueChange(v);
-			if (eventReceiver != null && !string.IsNullOrEmpty(functionName))
-				eventReceiver.SendMessage(functionName, v, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 
@@ -154,13 +141,10 @@ public class UIPopupList : MonoBehaviour
 	public UILabel textLabel;
 	public Vector2 padding = new Vector2(4f, 4f);
 	public OnSelectionChange onSelectionChange;
-	public GameObject eventReceiver;
-	public string functionName = "OnSelectionChange";
 
 	[SerializeField] string mSelectedItem;
 
-	/// Setting a different item shows it on textLabel, calls onSelectionChange and sends
-	/// functionName to eventReceiver.
+	/// Setting a different item shows it on textLabel and calls onSelectionChange.
 	public string selection
 	{
 		get { return mSelectedItem; }
@@ -170,8 +154,6 @@ public class UIPopupList : MonoBehaviour
 			mSelectedItem = value;
 			if (textLabel != null) textLabel.text = value;
 			if (onSelectionChange != null) onSelectionChange(value);
-			if (eventReceiver != null && !string.IsNullOrEmpty(functionName))
-				eventReceiver.SendMessage(functionName, value, SendMessageOptions.DontRequireReceiver);
 		}
 	}
 }
@@ -185,12 +167,8 @@ public class UIButtonColor : MonoBehaviour
 	Color mColor;
 	bool mInit;
 
-	/// The target's resting colour, read from its widget at first use.
-	public Color defaultColor
-	{
-		get { Init(); return mColor; }
-		set { Init(); mColor = value; }
-	}
+	/// The target's resting colour (else read from its widget at first use).
+	public Color defaultColor { set { Init(); mColor = value; } }
 
 	void Start() { Init(); }
 

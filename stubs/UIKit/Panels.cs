@@ -5,7 +5,7 @@ using UnityEngine;
 
 public class UIDrawCall
 {
-	public enum Clipping { None, HardClip, AlphaClip, SoftClip }
+	public enum Clipping { None, HardClip, AlphaClip }
 }
 
 public class UIRoot : MonoBehaviour
@@ -13,7 +13,6 @@ public class UIRoot : MonoBehaviour
 	static readonly List<UIRoot> mRoots = new List<UIRoot>();
 
 	public int manualHeight = 720;
-	public int activeHeight { get { return manualHeight; } }
 
 	void OnEnable() { if (!mRoots.Contains(this)) mRoots.Add(this); }
 	void OnDisable() { mRoots.Remove(this); }
@@ -43,21 +42,17 @@ public class UIPanel : MonoBehaviour
 public class UITable : MonoBehaviour
 {
 	public int columns = 0;
-	public Vector2 padding = Vector2.zero;
-	public bool sorted = false;
-	public bool hideInactive = true;
 
-	/// Places the children in rows of `columns` (0 = one row), left to right and top down, each
-	/// cell as large as the biggest widget scale inside that child.
+	/// Places the active children in rows of `columns` (0 = one row), left to right and top down,
+	/// each cell as large as the biggest widget scale inside that child.
 	public void Reposition()
 	{
 		List<Transform> list = new List<Transform>();
 		for (int i = 0; i < transform.childCount; ++i)
 		{
 			Transform c = transform.GetChild(i);
-			if (!hideInactive || c.gameObject.activeSelf) list.Add(c);
+			if (c.gameObject.activeSelf) list.Add(c);
 		}
-		if (sorted) list.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
 
 		float x = 0f, y = 0f, rowHeight = 0f;
 		int col = 0;
@@ -65,11 +60,11 @@ public class UITable : MonoBehaviour
 		{
 			Vector2 size = Size(c);
 			c.localPosition = new Vector3(x, -y, c.localPosition.z);
-			x += size.x + padding.x;
+			x += size.x;
 			rowHeight = Mathf.Max(rowHeight, size.y);
 			if (columns > 0 && ++col >= columns)
 			{
-				col = 0; x = 0f; y += rowHeight + padding.y; rowHeight = 0f;
+				col = 0; x = 0f; y += rowHeight; rowHeight = 0f;
 			}
 		}
 	}

@@ -5,7 +5,7 @@ using UnityEngine;
 
 public abstract class UITweener : MonoBehaviour
 {
-	public enum Method { Linear, EaseIn, EaseOut, EaseInOut }
+	public enum Method { Linear, EaseInOut }
 
 	public delegate void OnFinished(UITweener tween);
 
@@ -13,14 +13,9 @@ public abstract class UITweener : MonoBehaviour
 	public float duration = 1f;
 	public int tweenGroup = 0;
 	public OnFinished onFinished;
-	public GameObject eventReceiver;
-	public string callWhenFinished;
 
 	float mFactor = 0f;
 	float mDirection = 1f;
-
-	/// 0..1, how far the tween has played.
-	public float factor { get { return mFactor; } }
 
 	void Update()
 	{
@@ -31,8 +26,6 @@ public abstract class UITweener : MonoBehaviour
 			mFactor = Mathf.Clamp01(mFactor);
 			Sample(mFactor, true);
 			if (onFinished != null) onFinished(this);
-			if (eventReceiver != null && !string.IsNullOrEmpty(callWhenFinished))
-				eventReceiver.SendMessage(callWhenFinished, this, SendMessageOptions.DontRequireReceiver);
 			if ((mFactor == 1f && mDirection > 0f) || (mFactor == 0f && mDirection < 0f)) enabled = false;
 		}
 		else Sample(mFactor, false);
@@ -41,9 +34,7 @@ public abstract class UITweener : MonoBehaviour
 	public void Sample(float factor, bool isFinished)
 	{
 		float val = Mathf.Clamp01(factor);
-		if (method == Method.EaseIn) val = 1f - Mathf.Sin(0.5f * Mathf.PI * (1f - val));
-		else if (method == Method.EaseOut) val = Mathf.Sin(0.5f * Mathf.PI * val);
-		else if (method == Method.EaseInOut) val = val - Mathf.Sin(val * 2f * Mathf.PI) / (2f * Mathf.PI);
+		if (method == Method.EaseInOut) val = val - Mathf.Sin(val * 2f * Mathf.PI) / (2f * Mathf.PI);
 		OnUpdate(val, isFinished);
 	}
 
@@ -51,20 +42,6 @@ public abstract class UITweener : MonoBehaviour
 	public void Play(bool forward)
 	{
 		mDirection = forward ? 1f : -1f;
-		enabled = true;
-	}
-
-	/// Back to the start of the current direction, applied at once.
-	public void Reset()
-	{
-		mFactor = mDirection < 0f ? 1f : 0f;
-		Sample(mFactor, false);
-	}
-
-	/// Plays the other way from where it is.
-	public void Toggle()
-	{
-		mDirection = mFactor > 0f ? -1f : 1f;
 		enabled = true;
 	}
 
@@ -80,8 +57,6 @@ public abstract class UITweener : MonoBehaviour
 		comp.duration = duration;
 		comp.mFactor = 0f;
 		comp.mDirection = 1f;
-		comp.eventReceiver = null;
-		comp.callWhenFinished = null;
 		comp.onFinished = null;
 		comp.enabled = true;
 		return comp;
@@ -93,18 +68,7 @@ public class TweenPosition : UITweener
 	public Vector3 from;
 	public Vector3 to;
 
-	public Vector3 position { get { return transform.localPosition; } set { transform.localPosition = value; } }
-
-	protected override void OnUpdate(float factor, bool isFinished) { position = from * (1f - factor) + to * factor; }
-
-	public static TweenPosition Begin(GameObject go, float duration, Vector3 pos)
-	{
-		TweenPosition comp = Begin<TweenPosition>(go, duration);
-		comp.from = comp.position;
-		comp.to = pos;
-		if (duration <= 0f) { comp.Sample(1f, true); comp.enabled = false; }
-		return comp;
-	}
+	protected override void OnUpdate(float factor, bool isFinished) { transform.localPosition = from * (1f - factor) + to * factor; }
 }
 
 public class TweenAlpha : UITweener
@@ -112,34 +76,14 @@ public class TweenAlpha : UITweener
 	public float from = 1f;
 	public float to = 1f;
 
-	/// The alpha of the panel on this object, else of the first widget in it.
-	public float alpha
+	/// Sets the alpha of the panel on this object, else of the first widget in it.
+	protected override void OnUpdate(float factor, bool isFinished)
 	{
-		get
-		{
-			UIPanel p = GetComponent<UIPanel>();
-			if (p != null) return p.alpha;
-			UIWidget w = GetComponentInChildren<UIWidget>();
-			return w != null ? w.alpha : 0f;
-		}
-		set
-		{
-			UIPanel p = GetComponent<UIPanel>();
-			if (p != null) { p.alpha = value; return; }
-			UIWidget w = GetComponentInChildren<UIWidget>();
-			if (w != null) w.alpha = value;
-		}
-	}
-
-	protected override void OnUpdate(float factor, bool isFinished) { alpha = Mathf.Lerp(from, to, factor); }
-
-	public static TweenAlpha Begin(GameObject go, float duration, float alpha)
-	{
-		TweenAlpha comp = Begin<TweenAlpha>(go, duration);
-		comp.from = comp.alpha;
-		comp.to = alpha;
-		if (duration <= 0f) { comp.Sample(1f, true); comp.enabled = false; }
-		return comp;
+		float alpha = Mathf.Lerp(from, to, factor);
+		UIPanel p = GetComponent<UIPanel>();
+		if (p != null) { p.alpha = alpha; return; }
+		UIWidget w = GetComponentInChildren<UIWidget>();
+		if (w != null) w.alpha = alpha;
 	}
 }
 

@@ -5,15 +5,11 @@ using UnityEngine;
 
 public class UIWidget : MonoBehaviour
 {
-	public enum Pivot { TopLeft, Top, TopRight, Left, Center, Right, BottomLeft, Bottom, BottomRight }
-
 	[SerializeField] protected Color mColor = Color.white;
-	[SerializeField] protected Pivot mPivot = Pivot.Center;
 	Transform mTrans;
 
 	public Color color { get { return mColor; } set { mColor = value; } }
 	public float alpha { get { return mColor.a; } set { Color c = mColor; c.a = value; mColor = c; } }
-	public Pivot pivot { get { return mPivot; } set { mPivot = value; } }
 	public Transform cachedTransform { get { if (mTrans == null) mTrans = transform; return mTrans; } }
 
 	protected virtual void Awake() { mTrans = transform; }
@@ -27,7 +23,6 @@ public class UILabel : UIWidget
 	[SerializeField] string mText = "";
 	public UIFont font;
 	public int lineWidth;
-	public bool multiLine = true;
 
 	public string text { get { return mText; } set { mText = value ?? ""; } }
 }
@@ -47,7 +42,7 @@ public class UITexture : UIWidget
 
 public class UIFont : MonoBehaviour
 {
-	public enum SymbolStyle { None, Uncolored, Colored }
+	public enum SymbolStyle { None }
 
 	// Stand-in: every glyph is this wide, in units of the line height.
 	public float glyphWidth = 0.5f;

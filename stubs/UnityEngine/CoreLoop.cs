@@ -33,7 +33,6 @@ namespace UnityEngine
 	{
 		internal readonly MonoBehaviour m_owner;
 		internal readonly IEnumerator m_routine;
-		internal string m_methodName;
 		internal bool m_done;
 		internal object m_wait;
 		internal int m_yieldFrame;
@@ -53,10 +52,8 @@ namespace UnityEngine
 		/// coroutines, then deferred Destroy.</summary>
 		public static void Frame(float deltaTime)
 		{
-			Time.unscaledDeltaTime = deltaTime;
-			Time.deltaTime = deltaTime * Time.timeScale;
-			Time.unscaledTime += deltaTime;
-			Time.time += Time.deltaTime;
+			Time.deltaTime = deltaTime;
+			Time.time += deltaTime;
 			Time.frameCount++;
 
 			foreach (var b in Engine.s_behaviours.ToArray())
@@ -157,7 +154,7 @@ namespace UnityEngine
 		internal static readonly List<GameObject> s_gameObjects = new List<GameObject>();
 		internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
 		internal static readonly List<Coroutine> s_coroutines = new List<Coroutine>();
-		internal static readonly List<KeyValuePair<Object, float>> s_pendingDestroy = new List<KeyValuePair<Object, float>>();
+		internal static readonly List<Object> s_pendingDestroy = new List<Object>();
 		static readonly Dictionary<Type, MagicMethods> s_magic = new Dictionary<Type, MagicMethods>();
 		static readonly Dictionary<(Type, string), MethodInfo[]> s_messageMethods = new Dictionary<(Type, string), MethodInfo[]>();
 		const BindingFlags Declared = BindingFlags.DeclaredOnly | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
@@ -232,7 +229,7 @@ namespace UnityEngine
 			try
 			{
 				var r = m.Invoke(b, args);
-				if (r is IEnumerator e) StartCoroutine(b, e, null);
+				if (r is IEnumerator e) StartCoroutine(b, e);
 			}
 			catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
 			catch (Exception ex) { Debug.LogException(ex); }
@@ -260,8 +257,7 @@ namespace UnityEngine
 			if (type == typeof(Transform)) return go.m_transform;
 			if (requireComponents)
 				foreach (RequireComponent rc in type.GetCustomAttributes(typeof(RequireComponent), true))
-					foreach (var t in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
-						if (t != null && go.GetComponent(t) == null && !t.IsAbstract) AddComponent(go, t, true);
+					if (rc.m_Type0 != null && go.GetComponent(rc.m_Type0) == null && !rc.m_Type0.IsAbstract) AddComponent(go, rc.m_Type0, true);
 			var prev = s_constructingFor;
 			s_constructingFor = go;
 			Component c;
@@ -357,7 +353,7 @@ namespace UnityEngine
 
 		// ---- coroutines ----
 
-		internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine, string methodName)
+		internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
 		{
 			if (routine == null) { Debug.LogError("StartCoroutine: routine is null"); return null; }
 			if (owner.m_destroyed || !owner.m_gameObject.IsLive)
@@ -365,7 +361,7 @@ namespace UnityEngine
 				Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
 				return null;
 			}
-			var co = new Coroutine(owner, routine) { m_methodName = methodName };
+			var co = new Coroutine(owner, routine);
 			owner.m_coroutines.Add(co);
 			s_coroutines.Add(co);
 			Step(co);
@@ -444,18 +440,18 @@ namespace UnityEngine
 
 		// ---- Destroy ----
 
-		internal static void QueueDestroy(Object obj, float t)
+		internal static void QueueDestroy(Object obj)
 		{
 			if (obj == null) return;
-			s_pendingDestroy.Add(new KeyValuePair<Object, float>(obj, Time.time + Mathf.Max(0f, t)));
+			s_pendingDestroy.Add(obj);
 		}
 
 		internal static void ProcessDestroys()
 		{
 			if (s_pendingDestroy.Count == 0) return;
-			var due = s_pendingDestroy.Where(p => p.Value <= Time.time).ToList();
-			s_pendingDestroy.RemoveAll(p => p.Value <= Time.time);
-			foreach (var p in due) DestroyNow(p.Key);
+			var due = s_pendingDestroy.ToList();
+			s_pendingDestroy.Clear();
+			foreach (var o in due) DestroyNow(o);
 		}
 
 		internal static void DestroyNow(Object obj)
@@ -509,7 +505,7 @@ namespace UnityEngine
 		static readonly HashSet<Type> s_engineBases = new HashSet<Type> { typeof(Object), typeof(Component), typeof(Behaviour), typeof(MonoBehaviour), typeof(Transform) };
 		static readonly object Skip = new object();
 
-		internal static Object Clone(Object original, Vector3? pos, Quaternion? rot, Transform parent)
+		internal static Object Clone(Object original)
 		{
 			if (original == null) throw new ArgumentException("The Object you want to instantiate is null.");
 			if (!(original is GameObject) && !(original is Component))
@@ -525,19 +521,8 @@ namespace UnityEngine
 			clone.m_building = true;
 			clone.name = src.name + "(Clone)";
 			var ct = clone.m_transform;
-			if (parent != null && pos == null)
-			{
-				ct.m_lp = src.m_transform.m_lp;
-				ct.m_lr = src.m_transform.m_lr;
-				ct.m_parent = parent;
-				parent.m_children.Add(ct);
-			}
-			else
-			{
-				ct.m_lp = pos ?? src.m_transform.position;
-				ct.m_lr = rot ?? src.m_transform.rotation;
-				if (parent != null) { ct.SetParent(parent, true); }
-			}
+			ct.m_lp = src.m_transform.position;
+			ct.m_lr = src.m_transform.rotation;
 			ct.m_ls = src.m_transform.m_ls;
 			foreach (var kv in map)
 				if (kv.Key is Component sc && !(sc is Transform)) CopyFields(sc, kv.Value, sc.GetType(), map, 0);
@@ -548,7 +533,7 @@ namespace UnityEngine
 
 		static GameObject CloneTree(GameObject src, GameObject parent, Dictionary<Object, Object> map)
 		{
-			var go = new GameObject(src.name) { m_activeSelf = src.m_activeSelf, tag = src.tag, layer = src.layer, hideFlags = src.hideFlags };
+			var go = new GameObject(src.name) { m_activeSelf = src.m_activeSelf, tag = src.tag };
 			if (parent == null) go.m_building = true;
 			map[src] = go;
 			map[src.m_transform] = go.m_transform;

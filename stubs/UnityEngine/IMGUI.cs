@@ -1,12 +1,12 @@
 // Stand-in for the engine's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIStyleState, GUIContent,
 // GUISkin, Event, EventType). It draws nothing: each control answers from Event.current (a MouseUp
-// inside a toggle flips it, a press or drag on a slider sets it) and uses the event it acts on.
+// inside a toggle flips it, a press on a slider sets it) and uses the event it acts on.
 // GUILayout stacks controls top-down from the area's origin, each 20 px high and as wide as the area.
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-	public enum EventType { MouseDown, MouseUp, MouseDrag, KeyDown, KeyUp, Repaint, Layout, Used }
+	public enum EventType { MouseDown, MouseUp, Repaint, Used }
 
 	public class Event
 	{
@@ -15,9 +15,6 @@ namespace UnityEngine
 
 		public EventType type;
 		public Vector2 mousePosition;
-
-		public Event() { }
-		public Event(Event other) { type = other.type; mousePosition = other.mousePosition; }
 
 		/// The event OnGUI handles now; setting it starts a new GUI pass (GUI.changed false).
 		public static Event current
@@ -39,7 +36,6 @@ namespace UnityEngine
 	public class GUIContent
 	{
 		public string text;
-		public GUIContent() { text = ""; }
 		public GUIContent(string text) { this.text = text; }
 	}
 
@@ -119,11 +115,11 @@ namespace UnityEngine
 			return picked;
 		}
 
-		/// A press or drag inside sets the value from the pointer's x; the result is clamped.
+		/// A press inside sets the value from the pointer's x; the result is clamped.
 		public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue)
 		{
 			Event e = Event.current;
-			if (e != null && position.width > 0f && (Hit(position, EventType.MouseDown) || Hit(position, EventType.MouseDrag)))
+			if (e != null && position.width > 0f && Hit(position, EventType.MouseDown))
 			{
 				float v = leftValue + (e.mousePosition.x - position.x) / position.width * (rightValue - leftValue);
 				if (v != value) changed = true;

@@ -5,15 +5,13 @@ using System.Runtime.InteropServices;
 
 namespace UnityEngine
 {
-	public enum NetworkReachability { NotReachable, ReachableViaCarrierDataNetwork, ReachableViaLocalAreaNetwork }
+	public enum NetworkReachability { NotReachable, ReachableViaLocalAreaNetwork }
 
-	public enum RuntimePlatform { OSXEditor, OSXPlayer, WindowsPlayer, WindowsEditor, IPhonePlayer, Android, LinuxPlayer, LinuxEditor, WebGLPlayer }
+	public enum DeviceType { Desktop }
 
-	public enum DeviceType { Unknown, Handheld, Console, Desktop }
+	public enum StackTraceLogType { ScriptOnly }
 
-	public enum StackTraceLogType { None, ScriptOnly, Full }
-
-	public enum SystemLanguage { Danish, Dutch, English, Finnish, French, German, Italian, Norwegian, Spanish, Swedish, Unknown }
+	public enum SystemLanguage { English }
 
 	public static class Application
 	{
@@ -30,17 +28,6 @@ namespace UnityEngine
 
 		/// <summary>Stand-in only: overrides the VIEWER_WEB setting.</summary>
 		public static void SetWebPlayer(bool web) { s_webPlayer = web; }
-
-		public static RuntimePlatform platform
-		{
-			get
-			{
-				if (isWebPlayer) return RuntimePlatform.WebGLPlayer;
-				if (OperatingSystem.IsWindows()) return RuntimePlatform.WindowsPlayer;
-				if (OperatingSystem.IsMacOS()) return RuntimePlatform.OSXPlayer;
-				return RuntimePlatform.LinuxPlayer;
-			}
-		}
 
 		public static NetworkReachability internetReachability => s_reachability;
 
@@ -108,18 +95,13 @@ namespace UnityEngine
 	public static class Screen
 	{
 		static int s_width = 1024, s_height = 768;
-		static float s_dpi = 96f;
 
 		public static int width => s_width;
 		public static int height => s_height;
-		public static float dpi => s_dpi;
+		public static float dpi => 96f;
 
 		/// <summary>Sets width and height (the host's window size).</summary>
 		public static void SetResolution(int w, int h) { s_width = w; s_height = h; }
-		public static void SetResolution(int w, int h, bool fullscreen) { SetResolution(w, h); }
-
-		/// <summary>Stand-in only: what dpi answers.</summary>
-		public static void SetDpi(float dpi) { s_dpi = dpi; }
 	}
 
 	/// <summary>This machine's values where .NET knows them; fixed plain values for the graphics device.</summary>

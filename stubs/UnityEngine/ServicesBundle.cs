@@ -92,8 +92,6 @@ namespace UnityEngine
 			Vector3 h = size * 0.5f;
 			Vector3[] normals = { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
 			var verts = new List<Vector3>();
-			var norms = new List<Vector3>();
-			var uvs = new List<Vector2>();
 			var tris = new List<int>();
 			foreach (Vector3 n in normals)
 			{
@@ -105,18 +103,13 @@ namespace UnityEngine
 				{
 					Vector3 p = n + u * c.x + v * c.y;
 					verts.Add(Vector3.Scale(p, h));
-					norms.Add(n);
-					uvs.Add(new Vector2((c.x + 1f) * 0.5f, (c.y + 1f) * 0.5f));
 				}
 				tris.AddRange(new[] { b, b + 2, b + 1, b, b + 3, b + 2 });
 			}
 			var mesh = new Mesh();
 			mesh.name = "Box";
 			mesh.vertices = verts.ToArray();
-			mesh.normals = norms.ToArray();
-			mesh.uv = uvs.ToArray();
 			mesh.triangles = tris.ToArray();
-			mesh.RecalculateBounds();
 			return mesh;
 		}
 

@@ -77,20 +77,12 @@ namespace UnityEngine
 			}
 		}
 
-		public static void SetInt(string key, int value) => Set(key, 'i', value.ToString(CultureInfo.InvariantCulture));
-		public static void SetFloat(string key, float value) => Set(key, 'f', value.ToString("R", CultureInfo.InvariantCulture));
 		public static void SetString(string key, string value) => Set(key, 's', value ?? "");
 
 		public static int GetInt(string key, int defaultValue = 0)
 		{
 			string v = Get(key, 'i');
 			return v != null && int.TryParse(v, NumberStyles.Integer, CultureInfo.InvariantCulture, out int r) ? r : defaultValue;
-		}
-
-		public static float GetFloat(string key, float defaultValue = 0f)
-		{
-			string v = Get(key, 'f');
-			return v != null && float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out float r) ? r : defaultValue;
 		}
 
 		public static string GetString(string key, string defaultValue = "") => Get(key, 's') ?? defaultValue;
@@ -103,11 +95,6 @@ namespace UnityEngine
 		public static void DeleteKey(string key)
 		{
 			lock (s_lock) { Ensure(); s_values.Remove(key); Write(); }
-		}
-
-		public static void DeleteAll()
-		{
-			lock (s_lock) { Ensure(); s_values.Clear(); Write(); }
 		}
 
 		public static void Save()

@@ -69,10 +69,8 @@ namespace UnityEngine
 		readonly string m_url;
 		readonly CancellationTokenSource m_cancel = new CancellationTokenSource();
 		volatile bool m_done;
-		long m_read, m_length = -1;
 		byte[] m_bytes;
 		string m_error, m_text;
-		Dictionary<string, string> m_headers = new Dictionary<string, string>();
 		Texture2D m_texture;
 		AssetBundle m_bundle;
 		bool m_bundleRead;
@@ -80,8 +78,6 @@ namespace UnityEngine
 		public WWW(string url) : this(url, (byte[])null, (Dictionary<string, string>)null) { }
 
 		public WWW(string url, WWWForm form) : this(url, form?.data, form?.headers) { }
-
-		public WWW(string url, byte[] postData) : this(url, postData, null) { }
 
 		public WWW(string url, byte[] postData, Dictionary<string, string> headers)
 		{
@@ -92,7 +88,7 @@ namespace UnityEngine
 		WWW(string url, byte[] cached, string cacheKey, bool fromCache)
 		{
 			m_url = url;
-			if (cached != null) { m_bytes = cached; m_read = m_length = cached.Length; m_done = true; }
+			if (cached != null) { m_bytes = cached; m_done = true; }
 			else Task.Run(() => Request(url, null, null, cacheKey));
 		}
 
@@ -133,22 +129,8 @@ namespace UnityEngine
 				}
 				using (var rsp = await s_client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, m_cancel.Token))
 				{
-					var hs = new Dictionary<string, string>();
-					hs["STATUS"] = "HTTP/" + rsp.Version + " " + (int)rsp.StatusCode + " " + rsp.ReasonPhrase;
-					foreach (var h in rsp.Headers.Concat(rsp.Content.Headers)) hs[h.Key.ToUpperInvariant()] = string.Join(", ", h.Value);
-					m_headers = hs;
-					m_length = rsp.Content.Headers.ContentLength ?? -1;
 					var ms = new MemoryStream();
-					using (var s = await rsp.Content.ReadAsStreamAsync(m_cancel.Token))
-					{
-						var buf = new byte[16384];
-						int n;
-						while ((n = await s.ReadAsync(buf, 0, buf.Length, m_cancel.Token)) > 0)
-						{
-							ms.Write(buf, 0, n);
-							Interlocked.Add(ref m_read, n);
-						}
-					}
+					using (var s = await rsp.Content.ReadAsStreamAsync(m_cancel.Token)) await s.CopyToAsync(ms, m_cancel.Token);
 					m_bytes = ms.ToArray();
 					if (!rsp.IsSuccessStatusCode) m_error = (int)rsp.StatusCode + " " + (rsp.ReasonPhrase ?? rsp.StatusCode.ToString());
 					else if (cacheKey != null) Caching.Put(cacheKey, m_bytes);
@@ -169,26 +151,10 @@ namespace UnityEngine
 
 		public bool isDone => m_done;
 
-		public string url => m_url;
-
 		/// <summary>Null on success; "404 Not Found" for an HTTP error status; the failure's message otherwise.</summary>
 		public string error => m_done ? m_error : null;
 
 		public byte[] bytes => m_done ? m_bytes : new byte[0];
-
-		public int bytesDownloaded => (int)Interlocked.Read(ref m_read);
-
-		public float progress
-		{
-			get
-			{
-				if (m_done) return 1f;
-				long read = Interlocked.Read(ref m_read);
-				return m_length > 0 ? Math.Min(0.99f, (float)read / m_length) : 0f;
-			}
-		}
-
-		public Dictionary<string, string> responseHeaders => m_headers;
 
 		/// <summary>The reply as UTF-8 text (a leading byte order mark dropped).</summary>
 		public string text
