@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
 using System.Reflection;
 using System.Text;
-using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -13,61 +11,18 @@ using Xunit;
 // access rules, level switches, cancelling, and the product viewer, through the host scenes.
 public class DownloadTests
 {
-	static Host Viewer()
-	{
-		Facebook.Unity.FB.LogOut();	// the SDK's session outlives an engine reset
-		return Stage.Open("viewer");
-	}
-
 	static string Play(Host h, string launchUrl)
 	{
 		return h.Do("send LoadObject SetProjectDetailsFromLaunchUrl " + launchUrl, "send LoadObject Play");
-	}
-
-	/// Runs the loop in short real-time steps until the condition holds (at most 6 s).
-	static void Until(Host h, Func<bool> done)
-	{
-		bool ok = done();
-		for (int i = 0; i < 60 && !ok; ++i)
-		{
-			h.Do("run 0.1");
-			ok = done();
-		}
-		Assert.True(ok, "timed out");
-	}
-
-	/// Runs single frames (each waits out its frame time) until the condition holds.
-	static void Frames(Host h, Func<bool> done)
-	{
-		bool ok = done();
-		for (int i = 0; i < 150 && !ok; ++i)
-		{
-			h.Do("run 0.001");
-			ok = done();
-		}
-		Assert.True(ok, "timed out");
-	}
-
-	static bool Active(Host h, string path)
-	{
-		return h.Do("show " + path).Split('\n')[0].Contains(": active");
-	}
-
-	static string Label(Host h, string path)
-	{
-		string line = h.Do("show " + path).Split('\n').First(l => l.StartsWith("  label "));
-		return line.Substring(9, line.Length - 10);
 	}
 
 	/// Clicks the box's button and waits until the box is gone (its load gives up then).
 	static void Dismiss(Host h, string box)
 	{
 		h.Do("click " + box + "/Button");
-		Until(h, () => h.Do("show " + box).StartsWith("error"));
+		h.Until(() => h.Do("show " + box).StartsWith("error"));
 		h.Do("run 0.1");
 	}
-
-	static bool In3d(Host h) { return Active(h, "Overlay3d"); }
 
 	/// The built objects of that name under _WholeScene.
 	static Transform[] Named(string name)
@@ -88,59 +43,11 @@ public class DownloadTests
 
 	static PopuplistManager Levels() { return UnityEngine.Object.FindObjectOfType<LoadLevel>().LevelListManager; }
 
-	static void SignInAnna(Host h)
-	{
-		h.Do("click NoProject/Buttons/SignIn", "run 0.6", "input SignIn/Email anna@example.com",
-			"input SignIn/Password anna-pass-1", "click SignIn/Button");
-		Until(h, () => SignInManager.Instance.IsSignedIn);
-		h.Do("run 0.6");
-	}
-
-	/// A loopback server giving every request the reply of the function (by service, else by
-	/// path); while it lives the viewer's requests go to it.
-	sealed class Fake : IDisposable
-	{
-		readonly HttpListener m_listener = new HttpListener();
-
-		public Fake(Func<string, string, (int status, byte[] body)> reply)
-		{
-			var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-			probe.Start();
-			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-			probe.Stop();
-			m_listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-			m_listener.Start();
-			Task.Run(async () =>
-			{
-				while (m_listener.IsListening)
-				{
-					HttpListenerContext ctx;
-					try { ctx = await m_listener.GetContextAsync(); }
-					catch (Exception) { return; }
-					var r = reply(ctx.Request.QueryString["service"], ctx.Request.Url.AbsolutePath);
-					ctx.Response.StatusCode = r.status;
-					ctx.Response.OutputStream.Write(r.body, 0, r.body.Length);
-					ctx.Response.Close();
-				}
-			});
-			Environment.SetEnvironmentVariable("VIEWER_SERVER", "http://127.0.0.1:" + port);
-		}
-
-		public void Dispose()
-		{
-			Environment.SetEnvironmentVariable("VIEWER_SERVER", Stage.Server.Prefix.TrimEnd('/'));
-			m_listener.Stop();
-			m_listener.Close();
-		}
-	}
-
-	static byte[] Utf8(string s) { return Encoding.UTF8.GetBytes(s); }
-
 	static byte[] Gzip(string s)
 	{
 		using (var ms = new MemoryStream())
 		{
-			using (var gz = new GZipStream(ms, CompressionLevel.Fastest)) gz.Write(Utf8(s));
+			using (var gz = new GZipStream(ms, CompressionLevel.Fastest)) gz.Write(Encoding.UTF8.GetBytes(s));
 			return ms.ToArray();
 		}
 	}
@@ -150,9 +57,9 @@ public class DownloadTests
 	[Fact]
 	public void LaunchUrlOpensTheProjectWithItsLevelsAndShowsTheNewestIn3d()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=1&env=test");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		string log = h.Do("log");
 		int meta = log.IndexOf("Added UnityBaseUrl = 'http://bundles.example/'"), profile = log.IndexOf("LoadProfileNode(http://files.example/profiles/1.xml)"),
 			image = log.IndexOf("SetLoadImageUrl(http://files.example/images/loading.png)"), project = log.IndexOf("LoadProjectNode(http://files.example/projects/house.xml)");
@@ -168,15 +75,15 @@ public class DownloadTests
 		Assert.Equal(2, Named("window_1(Clone)").Length);
 		Assert.Single(Named("sofa_1(Clone)"));
 		Assert.Equal(2, Named("lamp_1(Clone)").Length);
-		Assert.True(Active(h, "3D Root/Fly"));
+		Assert.True(h.Active("3D Root/Fly"));
 	}
 
 	[Fact]
 	public void ClonesAreFittedOpenedTrimmedAndGetTheirMaterials()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=1");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		// The door leaf turns about its pivot by the opening angle.
 		Transform leaf = Named("transObj_openAndScale_door_door_1").Single();
 		Assert.Equal(30f, leaf.localEulerAngles.y, 2);
@@ -206,41 +113,41 @@ public class DownloadTests
 	[Fact]
 	public void LaunchUrlWithoutPidIsIgnored()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "env=test");
 		h.Do("run 0.5");
 		Assert.DoesNotContain("LoadUrlsAndStartProject", h.Do("log"));
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 	}
 
 	[Fact]
 	public void LevelsSwitchFromThePopupAndTheListKeepTheirCameraAndStopAndCleanStartsAfresh()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=1");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		h.Do("click Overlay3d/Modes/First", "key UpArrow 1");
 		Vector3 walked = GameObject.Find("3D Root/First").transform.position;
 		// The popup's third entry is the second level named "Upper floor".
 		Levels().selection = "Upper floor (2)";
-		Until(h, () => In3d(h) && Named("table_1(Clone)").Length == 1);
+		h.Until(() => h.In3d() && Named("table_1(Clone)").Length == 1);
 		Assert.Contains("ShowLevel(L3)", h.Do("log"));
 		Assert.Single(Named("DbLevel_Level"));
 		Assert.Empty(Named("sofa_1(Clone)"));
 		Assert.NotEqual(walked, GameObject.Find("3D Root/First").transform.position);
 		// Back through the level list menu: the ground floor is rebuilt where it was left.
 		h.Do("click Overlay3d/Menu", "run 0.8", "click Project3d/Buttons/Levels", "run 1.2");
-		Assert.Equal("Upper floor (2)", Label(h, "Levels/Panel/Table/003_listItem/Label"));
-		Assert.True(Active(h, "Levels/Panel/Table/003_listItem/Icon"));
+		Assert.Equal("Upper floor (2)", h.Label("Levels/Panel/Table/003_listItem/Label"));
+		Assert.True(h.Active("Levels/Panel/Table/003_listItem/Icon"));
 		h.Do("click Levels/Panel/Table/001_listItem");
-		Until(h, () => In3d(h) && Named("sofa_1(Clone)").Length == 1);
+		h.Until(() => h.In3d() && Named("sofa_1(Clone)").Length == 1);
 		Assert.True(Vector3.Distance(walked, GameObject.Find("3D Root/First").transform.position) < 0.01f);
 
 		h.Do("send LoadObject StopAndClean");
 		Assert.Empty(Levels().Entries);
 		Assert.Empty(Named("DbLevel_Level"));
 		Play(h, "pid=21");
-		Until(h, () => In3d(h) && Named("sofa_1(Clone)").Length == 1);
+		h.Until(() => h.In3d() && Named("sofa_1(Clone)").Length == 1);
 		Assert.Equal(3, Levels().Entries.Count);
 		Assert.Single(Named("DbLevel_Level"));
 	}
@@ -249,21 +156,21 @@ public class DownloadTests
 	public void ProductViewerShowsItemsAndMaterialsAndFramesThem()
 	{
 		Host h = Stage.Open("product");
-		Until(h, () => Named("d03a8b38-bf67-11e0-9a6e-d8d385b261c8(Clone)").Length == 1);
+		h.Until(() => Named("d03a8b38-bf67-11e0-9a6e-d8d385b261c8(Clone)").Length == 1);
 		FlyLook fly = GameObject.Find("LoadObject").GetComponent<FlyLook>();
 		h.Do("send LoadObject ShowItem sofa_1");
-		Until(h, () => Named("sofa_1(Clone)").Length == 1);
+		h.Until(() => Named("sofa_1(Clone)").Length == 1);
 		Assert.Empty(Named("d03a8b38-bf67-11e0-9a6e-d8d385b261c8(Clone)"));
 		Assert.True(Vector3.Distance(new Vector3(0f, 0.4f, 0f), fly.Origin) < 0.001f, "origin " + fly.Origin + " r " + fly.ObjectRadius);
 		Assert.Equal(1.2f * Mathf.Sqrt(1f + 0.16f + 0.2025f), fly.ObjectRadius, 3);
 		h.Do("send LoadObject ShowMaterial fabric_blue");
-		Until(h, () => Named("Sphere").Length == 1);
+		h.Until(() => Named("Sphere").Length == 1);
 		Assert.Empty(Named("sofa_1(Clone)"));
 		Material m = Named("Sphere")[0].GetComponent<MeshRenderer>().sharedMaterial;
 		Assert.Equal("fabric_blue", m.name);
 		SameColour(0.2f, 0.35f, 0.65f, m.color);
 		h.Do("send LoadObject ShowItem no_such_item");
-		Until(h, () => h.Do("log").Contains("Could not load asset (GameObject) no_such_item"));
+		h.Until(() => h.Do("log").Contains("Could not load asset (GameObject) no_such_item"));
 		Assert.Single(Named("Sphere"));
 		Assert.Contains("background (0.2, 0.4, 0.6)", h.Do("send LoadObject SetBackgroundColor 336699", "show LoadObject"));
 	}
@@ -273,49 +180,49 @@ public class DownloadTests
 	[Fact]
 	public void AnonymousUsersAreSentToSignInForNoWalkAndPrivateProjects()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=12");
-		Until(h, () => Active(h, "Menus/NotSignedIn"));
+		h.Until(() => h.Active("Menus/NotSignedIn"));
 		Assert.Empty(Named("DbLevel_Level"));
 		h.Do("click NotSignedIn/Back", "run 0.8");
 		// A private project after an opened one: the sign-in menu, and the earlier project is not
 		// reloaded behind it.
 		Play(h, "pid=1");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		h.Do("log");
 		Play(h, "pid=13");
-		Until(h, () => Active(h, "Menus/NotSignedIn"));
+		h.Until(() => h.Active("Menus/NotSignedIn"));
 		h.Do("run 0.5");
-		Assert.True(Active(h, "Menus/NotSignedIn"));
+		Assert.True(h.Active("Menus/NotSignedIn"));
 		Assert.DoesNotContain("LoadLevelDetails", h.Do("log"));
 		Play(h, "pid=999");
-		Until(h, () => Active(h, "_AccessDeniedErrorBox"));
-		Assert.Equal(Localization.instance.Get("ErrorAccessNotFoundProject"), Label(h, "_AccessDeniedErrorBox/Message"));
+		h.Until(() => h.Active("_AccessDeniedErrorBox"));
+		Assert.Equal(Localization.instance.Get("ErrorAccessNotFoundProject"), h.Label("_AccessDeniedErrorBox/Message"));
 	}
 
 	[Fact]
 	public void SignedInUsersGetBecomeVipAccessDeniedOrTheProjectWhenPaid()
 	{
-		Host h = Viewer();
-		SignInAnna(h);
+		Host h = Stage.Open("viewer");
+		h.SignIn();
 		Play(h, "pid=12");
-		Until(h, () => Active(h, "Menus/BecomeVip"));
+		h.Until(() => h.Active("Menus/BecomeVip"));
 		Assert.Empty(Named("DbLevel_Level"));
 		h.Do("click BecomeVip/Back", "run 0.8");
 		Play(h, "pid=23");
-		Until(h, () => Active(h, "_AccessDeniedErrorBox"));
-		Assert.Equal(Localization.instance.Get("ErrorAccessDeniedProject"), Label(h, "_AccessDeniedErrorBox/Message"));
+		h.Until(() => h.Active("_AccessDeniedErrorBox"));
+		Assert.Equal(Localization.instance.Get("ErrorAccessDeniedProject"), h.Label("_AccessDeniedErrorBox/Message"));
 		Dismiss(h, "_AccessDeniedErrorBox");
 		// Her own private project opens, with its timed disclaimer before the walk.
 		Play(h, "pid=13");
-		Until(h, () => Active(h, "Disclaimer"));
-		Assert.Equal("Furniture shown is an example only.", Label(h, "Disclaimer/Body"));
-		Until(h, () => In3d(h));
+		h.Until(() => h.Active("Disclaimer"));
+		Assert.Equal("Furniture shown is an example only.", h.Label("Disclaimer/Body"));
+		h.Until(h.In3d);
 		// Only this test's own call makes her paid: then the no-walk project opens.
 		typeof(SignInManager).GetField("m_always3dView", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(SignInManager.Instance, true);
 		h.Do("send LoadObject StopAndClean");
 		Play(h, "pid=12");
-		Until(h, () => Named("DbLevel_Level").Length == 1 && In3d(h));
+		h.Until(() => Named("DbLevel_Level").Length == 1 && h.In3d());
 		Assert.Equal("Studio flat", ProjectInfoManager.ProjectTitle);
 	}
 
@@ -324,25 +231,24 @@ public class DownloadTests
 	[Fact]
 	public void FixturesAndMaterialsAreInBeforeTheLevelShowsAndTheBarOnlyMovesForward()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Caching.CleanCache();	// a first start: no bundle is cached yet
 		Play(h, "pid=1");
 		float last = 0f;
-		UISlider bar = GameObject.Find("2D Root").transform.Find("LoadCam/Progress").GetComponent<UISlider>();
-		for (int i = 0; i < 150 && !Active(h, "2D Root/Loading"); ++i)
+		UISlider bar = Stage.Obj("2D Root/LoadCam/Progress").GetComponent<UISlider>();
+		h.Until(() =>
 		{
-			h.Do("run 0.001");
 			Assert.True(bar.sliderValue >= last, "the bar went back from " + last + " to " + bar.sliderValue);
 			last = bar.sliderValue;
-		}
+			return h.Active("2D Root/Loading");
+		}, step: 0f);
 		// The frame the level shows in: doors, windows and stairs are placed, furniture not yet.
-		Assert.True(Active(h, "2D Root/Loading"));
 		Assert.Equal(2, Named("window_1(Clone)").Length);
 		Assert.Single(Named("door_1(Clone)"));
 		Assert.Single(Named("stairs_1(Clone)"));
 		Assert.Equal("floor_oak", Named("floor_floor_zone1").Single().GetComponent<MeshRenderer>().sharedMaterial.name);
 		Assert.Empty(Named("sofa_1(Clone)"));
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		Assert.Single(Named("sofa_1(Clone)"));
 		Assert.True(bar.sliderValue >= last);
 	}
@@ -350,23 +256,23 @@ public class DownloadTests
 	[Fact]
 	public void CancelLevelReturnsToTheMenuAndCancelFurnitureStopsTheBundles()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=1");
 		h.Do("click LoadCam/Cancel", "run 0.6");
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
 		// Cancelled while the level is being built.
 		Play(h, "pid=1");
-		Frames(h, () => h.Do("log").Contains("ShowLevel(L1)"));
+		h.Until(() => h.Do("log").Contains("ShowLevel(L1)"), step: 0f);
 		h.Do("click LoadCam/Cancel", "run 0.6");
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
 		// A new start is not held back; the furniture button stops the bundles not yet cached.
 		Caching.CleanCache();
 		Play(h, "pid=1");
-		Frames(h, () => Active(h, "2D Root/Loading"));
+		h.Until(() => h.Active("2D Root/Loading"), step: 0f);
 		h.Do("click Loading/Cancel");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		h.Do("run 0.3");
 		Assert.Single(Named("door_1(Clone)"));
 		Assert.Empty(Named("sofa_1(Clone)"));
@@ -376,51 +282,51 @@ public class DownloadTests
 	[Fact]
 	public void MemoryWarningShowsItsBoxAndStopsTheLoad()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		Play(h, "pid=1");
 		h.Do("send LoadObject ReceivedMemoryWarning");
-		Assert.True(Active(h, "_iosReceivedMemoryWarning"));
-		Assert.Contains("low-system-memory", Label(h, "_iosReceivedMemoryWarning/Message"));
+		Assert.True(h.Active("_iosReceivedMemoryWarning"));
+		Assert.Contains("low-system-memory", h.Label("_iosReceivedMemoryWarning/Message"));
 		h.Do("run 1");
 		Assert.Empty(Named("DbLevel_Level"));
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 		Dismiss(h, "_iosReceivedMemoryWarning");
 		Play(h, "pid=1");
-		Until(h, () => In3d(h) && Named("sofa_1(Clone)").Length == 1);
+		h.Until(() => h.In3d() && Named("sofa_1(Clone)").Length == 1);
 	}
 
 	[Theory]
-	[InlineData(200, "<!DOCTYPE html><html><body>Down for maintenance</body></html>", false, "_LoadUrlsAndStartProjectErrorBox")]
-	[InlineData(500, "<ERROR/>", false, "_LoadUrlsAndStartProjectErrorBox")]
-	[InlineData(200, "<ERROR><CODE>17010</CODE><MESSAGE>Unknown project</MESSAGE></ERROR>", true, "_AccessDeniedErrorBox")]
-	public void MetaRepliesThatAreNoMetaShowTheErrorBox(int status, string body, bool gzip, string box)
+	[InlineData(200, "<!DOCTYPE html><html><body>Down for maintenance</body></html>")]
+	[InlineData(500, "<ERROR/>")]
+	public void MetaRepliesThatAreNoMetaShowTheErrorBox(int status, string body)
 	{
-		Host h = Viewer();
-		using (new Fake((service, path) => (status, gzip ? Gzip(body) : Utf8(body))))
+		// (An error code in the meta reply is the access rules' path.)
+		Host h = Stage.Open("viewer");
+		using (new FakeServer((service, path) => FakeServer.Text(status, body)))
 		{
 			Play(h, "pid=1");
-			Until(h, () => Active(h, box));
+			h.Until(() => h.Active("_LoadUrlsAndStartProjectErrorBox"));
 		}
-		Dismiss(h, box);
-		Assert.True(Active(h, "Menus/NoProject"));
+		Dismiss(h, "_LoadUrlsAndStartProjectErrorBox");
+		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
 	}
 
 	[Fact]
 	public void UnreadableProjectXmlReturnsToTheMenu()
 	{
-		Host h = Viewer();
+		Host h = Stage.Open("viewer");
 		const string meta = "<GET_PROJECT_META_RSP><INCLUDE_WALK>true</INCLUDE_WALK><PROJECT_URL>http://files.example/projects/bad.xml</PROJECT_URL>"
 			+ "<UNITY_BASE_URL>http://bundles.example/</UNITY_BASE_URL><ITEM_BASE_URL>http://items.example/</ITEM_BASE_URL>"
 			+ "<PROFILE_URL>http://files.example/profiles/1.xml</PROFILE_URL></GET_PROJECT_META_RSP>";
-		using (new Fake((service, path) => service == "get_project_meta" ? (200, Utf8(meta))
-			: path.EndsWith(".png") ? (404, Utf8("")) : (200, Gzip("<GET_PROJECT_INFO_RSP><NAME>Broken"))))
+		using (new FakeServer((service, path) => service == "get_project_meta" ? FakeServer.Text(200, meta)
+			: path.EndsWith(".png") ? FakeServer.Text(404, "") : (200, Gzip("<GET_PROJECT_INFO_RSP><NAME>Broken"))))
 		{
 			Play(h, "pid=1");
-			Until(h, () => h.Do("log").Contains("LoadLevelDetails did NOT finish successfully"));
+			h.Until(() => h.Do("log").Contains("LoadLevelDetails did NOT finish successfully"));
 		}
 		h.Do("run 0.5");
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
 	}
 }

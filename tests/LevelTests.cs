@@ -34,17 +34,25 @@ public class LevelTests
 			+ thickness + "</THICKNESS>" + items + "</WALL_DATA>";
 	}
 
+	/// Sends the level as the page does and waits until it is shown (or its error box shows); returns
+	/// what `scene` lists.
 	static string Page(Host host, string levelXml, params string[] before)
 	{
 		string file = Path.Combine(Path.GetTempPath(), "level-" + Guid.NewGuid().ToString("N") + ".xml");
 		File.WriteAllText(file, levelXml);
-		var lines = new List<string>(before);
-		lines.AddRange(new[] { "send LoadObject SetProfileUrl " + Urls, "send LoadObject SetItemBaseUrl http://dev.item.example/",
-			"send LoadObject SetUnityBaseUrl http://dev.unity.example/", "send LoadObject SetLevelDetails @" + file,
-			"send LoadObject Play", "run 1", "scene" });
-		string output = host.Do(lines.ToArray());
+		host.Do(before);
+		host.Do("send LoadObject SetProfileUrl " + Urls, "send LoadObject SetItemBaseUrl http://dev.item.example/",
+			"send LoadObject SetUnityBaseUrl http://dev.unity.example/", "send LoadObject SetLevelDetails @" + file, "send LoadObject Play");
 		File.Delete(file);
-		return output;
+		Shown(host);
+		return host.Do("scene");
+	}
+
+	/// Waits until the level load has ended: shown with its items, or its error box up.
+	static void Shown(Host host)
+	{
+		string log = "";
+		host.Until(() => (log += host.Do("log")).Contains("Completed ShowLevel") || host.Active("_ShowLevelErrorBox"));
 	}
 
 	/// Builds a level straight through DbLevel, as LoadLevel.ShowLevel does, with the server's item infos
@@ -147,7 +155,9 @@ public class LevelTests
 	public void CtrlPLoadsTheLocalTestLevelOutsideAWebBuild()
 	{
 		Host host = Stage.Open("viewer");
-		string scene = host.Do("key LeftControl+P", "run 1", "scene");
+		host.Do("key LeftControl+P");
+		Shown(host);
+		string scene = host.Do("scene");
 		Assert.Contains("DbZone_zone1/floor_floor_zone1", scene);
 		Assert.Contains("DbWall_LineBase12_Wall/wall_wall_left_wall12: 4 vertices, 2 triangles, material wallpaper_green", scene);
 		Assert.Contains("sofa_1(Clone)/seat: 24 vertices, 12 triangles, material fabric_blue", scene);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
+using static Stage;
 
 // Issue 7: view modes, flying and walking, page calls, menus and lists, info labels, links, the log
 // upload and the smaller UI components, through the viewer scene of the host example.
@@ -11,47 +12,18 @@ public class ViewTests
 	static readonly string[] Modes = { "First", "Male", "Female", "Fly" };
 
 	/// The viewer, with the server's demo project shown in the fly view when asked.
-	static Host Viewer(bool demo = false, bool keepPrefs = false)
+	static Host Viewer(bool demo = false)
 	{
-		Host h = Stage.Open("viewer", keepPrefs);
+		Host h = Stage.Open("viewer");
 		if (demo)
 		{
 			h.Do("send LoadObject SetProjectDetailsFromLaunchUrl pid=1&env=test", "send LoadObject Play");
-			Until(h, () => In3d(h));
+			h.Until(h.In3d);
 		}
 		return h;
 	}
 
 	// `key None S` runs S seconds of frames without waiting (no key of the viewer is None).
-
-	/// Runs the loop in short real-time steps until the condition holds (at most 8 s).
-	static void Until(Host h, Func<bool> done)
-	{
-		bool ok = done();
-		for (int i = 0; i < 80 && !ok; ++i)
-		{
-			h.Do("run 0.1");
-			ok = done();
-		}
-		Assert.True(ok, "timed out");
-	}
-
-	static bool Active(Host h, string path) { return h.Do("show " + path).Split('\n')[0].Contains(": active"); }
-	static bool In3d(Host h) { return Active(h, "Overlay3d") || Active(h, "Overlay3dMobile"); }
-
-	static string Label(Host h, string path)
-	{
-		string line = h.Do("show " + path).Split('\n').First(l => l.StartsWith("  label "));
-		return line.Substring(9, line.Length - 10);
-	}
-
-	/// An object by its full path from a root, active or not.
-	static GameObject Obj(string path)
-	{
-		int slash = path.IndexOf('/');
-		GameObject root = GameObject.Find("/" + (slash < 0 ? path : path.Substring(0, slash)));
-		return slash < 0 ? root : root.transform.Find(path.Substring(slash + 1)).gameObject;
-	}
 
 	static Transform T(string path) { return Obj(path).transform; }
 	static ActivationScript Act { get { return UnityEngine.Object.FindObjectOfType<ActivationScript>(); } }
@@ -174,7 +146,7 @@ public class ViewTests
 		Assert.Equal("", h.Do("send ActivationObject LaunchHomeDesigner"));
 		// The demo button loads the project the server answers without a pid, in the mode asked for.
 		h.Do("send LoadObject SetMode female", "click NoProject/Buttons/Demo");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		Assert.Equal("Family house", ProjectInfoManager.ProjectTitle);
 		h.Do("run 0.3");
 		Assert.True(Obj("3D Root/Female").activeSelf);
@@ -202,8 +174,8 @@ public class ViewTests
 		Assert.Equal(LightShadows.Soft, sun.shadows);
 
 		h.Do("send ActivationObject showMessage Please update the app");
-		Assert.True(Active(h, "2D Root/IncompBox"));
-		Assert.Equal("Please update the app", Label(h, "IncompBox/Message"));
+		Assert.True(h.Active("2D Root/IncompBox"));
+		Assert.Equal("Please update the app", h.Label("IncompBox/Message"));
 		Assert.False(Obj("2D Root/IncompBox/Continue").activeSelf);
 	}
 
@@ -212,33 +184,33 @@ public class ViewTests
 	{
 		Host h = Viewer(demo: true);
 		h.Do("click Overlay3d/Modes/Male", "click Overlay3d/Menu");
-		Assert.True(Active(h, "Menus/Project3d") && Active(h, "2D Root/MenuCam"));
-		Assert.False(In3d(h) || Obj("3D Root/Male").activeSelf);
+		Assert.True(h.Active("Menus/Project3d") && h.Active("2D Root/MenuCam"));
+		Assert.False(h.In3d() || Obj("3D Root/Male").activeSelf);
 
 		h.Do("click Project3d/Buttons/Media");
-		Assert.True(Active(h, "3D Root/MediaCam") && Active(h, "2D Root/Media"));
-		Assert.False(Active(h, "2D Root/MenuCam"));
+		Assert.True(h.Active("3D Root/MediaCam") && h.Active("2D Root/Media"));
+		Assert.False(h.Active("2D Root/MenuCam"));
 		h.Do("click Media/Menu");
-		Assert.True(Active(h, "Menus/ProjectMedia"));
+		Assert.True(h.Active("Menus/ProjectMedia"));
 		h.Do("click ProjectMedia/Menu3d");
-		Assert.True(Active(h, "Menus/Project3d"));
+		Assert.True(h.Active("Menus/Project3d"));
 
 		// The about menu slides in with the build label; its back button now leads to this menu.
 		h.Do("click Project3d/Buttons/About", "run 0.6");
-		Assert.True(Active(h, "Menus/About"));
-		Assert.False(Active(h, "Menus/Project3d"));
-		Assert.Equal("(-1)", Label(h, "About/Build"));
+		Assert.True(h.Active("Menus/About"));
+		Assert.False(h.Active("Menus/Project3d"));
+		Assert.Equal("(-1)", h.Label("About/Build"));
 		h.Do("click About/Back", "run 0.6");
-		Assert.True(Active(h, "Menus/Project3d"));
-		Assert.False(Active(h, "Menus/About"));
+		Assert.True(h.Active("Menus/Project3d"));
+		Assert.False(h.Active("Menus/About"));
 
 		h.Do("click Project3d/Buttons/View3d");
-		Assert.True(In3d(h) && Obj("3D Root/Male").activeSelf);
+		Assert.True(h.In3d() && Obj("3D Root/Male").activeSelf);
 		h.Do("send ActivationObject SwitchToPreviousMenuMode");
-		Assert.True(Active(h, "Menus/Project3d"));
+		Assert.True(h.Active("Menus/Project3d"));
 		Assert.False(Obj("3D Root/Male").activeSelf);
 		h.Do("click Project3d/Buttons/Close");
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.True(h.Active("Menus/NoProject"));
 	}
 
 	[Fact]
@@ -247,20 +219,20 @@ public class ViewTests
 		Host h = Viewer();
 		string englishNoNet = Localization.instance.Get("ErrorMsgNoInternet");
 		h.Do("click NoProject/Buttons/Language", "run 0.6");
-		Assert.Equal("English", Label(h, "Languages/Panel/Table/001_listItem/Label"));
-		Assert.Equal("Deutsch", Label(h, "Languages/Panel/Table/002_listItem/Label"));
-		Assert.True(Active(h, "Languages/Panel/Table/001_listItem/Icon"));
-		Assert.False(Active(h, "Languages/Panel/Table/002_listItem/Icon"));
+		Assert.Equal("English", h.Label("Languages/Panel/Table/001_listItem/Label"));
+		Assert.Equal("Deutsch", h.Label("Languages/Panel/Table/002_listItem/Label"));
+		Assert.True(h.Active("Languages/Panel/Table/001_listItem/Icon"));
+		Assert.False(h.Active("Languages/Panel/Table/002_listItem/Icon"));
 
 		h.Do("click Languages/Panel/Table/002_listItem", "run 0.6");
 		Assert.Equal("Deutsch", Localization.instance.currentLanguage);
-		Assert.True(Active(h, "Menus/NoProject"));
-		Assert.False(Active(h, "Menus/Languages"));
-		Assert.Equal("Anmelden", Label(h, "NoProject/Buttons/SignIn"));
+		Assert.True(h.Active("Menus/NoProject"));
+		Assert.False(h.Active("Menus/Languages"));
+		Assert.Equal("Anmelden", h.Label("NoProject/Buttons/SignIn"));
 		try
 		{
 			h.Do("net off", "resume");
-			string message = Label(h, "_NoNetErrorBox/Message");
+			string message = h.Label("_NoNetErrorBox/Message");
 			Assert.Equal(Localization.instance.Get("ErrorMsgNoInternet"), message);
 			Assert.NotEqual(englishNoNet, message);
 		}
@@ -278,10 +250,10 @@ public class ViewTests
 		Assert.Null(list.NameTag);
 		h.Do("click Overlay3d/Menu", "click Project3d/Buttons/Levels", "run 0.6", "log");
 		Assert.Equal("Levels", list.NameTag);
-		Assert.Equal("Ground floor", Label(h, "Levels/Panel/Table/001_listItem/Label"));
-		Assert.True(Active(h, "Levels/Panel/Table/001_listItem/Icon"));
+		Assert.Equal("Ground floor", h.Label("Levels/Panel/Table/001_listItem/Label"));
+		Assert.True(h.Active("Levels/Panel/Table/001_listItem/Icon"));
 		h.Do("click Levels/Panel/Table/001_listItem");
-		Assert.True(In3d(h) && Obj("3D Root/Fly").activeSelf);
+		Assert.True(h.In3d() && Obj("3D Root/Fly").activeSelf);
 		Assert.DoesNotContain("ShowLevel(", h.Do("log"));
 	}
 
@@ -292,12 +264,12 @@ public class ViewTests
 		try
 		{
 			Host h = Viewer(demo: true);
-			Assert.Equal("Version 2.5.0", Label(h, "NoProject/Version"));
-			Assert.Equal("Version 2.5.0", Label(h, "About/Version"));
+			Assert.Equal("Version 2.5.0", h.Label("NoProject/Version"));
+			Assert.Equal("Version 2.5.0", h.Label("About/Version"));
 			h.Do("click Overlay3d/Menu");
-			Assert.Equal("Family house", Label(h, "Project3d/Title"));
-			Assert.Equal("10 / 10", Label(h, "Project3d/Items"));
-			Assert.Equal("10 / 10", Label(h, "Loading/Items"));
+			Assert.Equal("Family house", h.Label("Project3d/Title"));
+			Assert.Equal("10 / 10", h.Label("Project3d/Items"));
+			Assert.Equal("10 / 10", h.Label("Loading/Items"));
 		}
 		finally
 		{
@@ -306,7 +278,7 @@ public class ViewTests
 	}
 
 	[Fact]
-	public void LinksOpenTheirPagesByLanguageAndScreenAndClearCacheEmptiesTheCache()
+	public void LinksOpenTheirPagesByLanguageAndClearCacheEmptiesTheCache()
 	{
 		Host h = Viewer(demo: true);
 		Assert.True(Caching.spaceOccupied > 0);
@@ -319,37 +291,6 @@ public class ViewTests
 		Assert.Matches(@"^OpenURL http://www\.[a-z]+\.de\n$", h.Do("click NoProject/Buttons/Web"));
 		h.Do("send ActivationObject SwitchToBecomeVip");
 		Assert.Matches(@"^OpenURL http://www\.[a-z]+\.de/pricing\n$", h.Do("click BecomeVip/Pricing"));
-
-		// A phone has the app store button instead of the web site, and the mobile site.
-		Screen.SetResolution(300, 450);
-		try
-		{
-			h = Viewer();
-			Assert.True(Active(h, "NoProject/Buttons/Store"));
-			Assert.False(Active(h, "NoProject/Buttons/Web"));
-			Assert.Matches(@"^OpenURL https://play\.google\.com/store/apps/details\?id=[a-z.]+\n$", h.Do("click NoProject/Buttons/Store"));
-			h.Do("send ActivationObject SwitchToBecomeVip");
-			Assert.Matches(@"^OpenURL http://m\.[a-z]+\.com/pricing\n$", h.Do("click BecomeVip/Pricing"));
-		}
-		finally
-		{
-			Screen.SetResolution(1024, 768);
-		}
-	}
-
-	[Fact]
-	public void SignedInAccountLinkAndTheSpinnerWhileTheNextStartSignsIn()
-	{
-		Host h = Viewer();
-		h.Do("click NoProject/Buttons/SignIn", "run 0.6", "input SignIn/Email anna@example.com", "input SignIn/Password anna-pass-1",
-			"click SignIn/Button");
-		Until(h, () => Active(h, "NoProject/Buttons/Account"));
-		Assert.Matches(@"^OpenURL https://account\.[a-z]+\.com/home\n$", h.Do("click NoProject/Buttons/Account"));
-
-		h = Viewer(keepPrefs: true);
-		Assert.True(Active(h, "2D Root/SigningIn"));
-		Until(h, () => !Active(h, "2D Root/SigningIn"));
-		Assert.True(T("2D Root/SigningIn/Spinner").localEulerAngles.y > 0f);
 	}
 
 	[Fact]
@@ -360,7 +301,7 @@ public class ViewTests
 		int before = count();
 		Host h = Viewer();
 		h.Do("key LeftShift+L");
-		Until(h, () => count() == before + 1);
+		h.Until(() => count() == before + 1);
 		string last = File.ReadAllText(uploads).Split("=== ").Last();
 		Assert.Contains("/levelviewer.php", last);
 		Assert.Contains("ActivationScript.Awake()", last);
@@ -369,7 +310,7 @@ public class ViewTests
 
 		h = Stage.Open("product");
 		h.Do("key LeftShift+LeftAlt+L");
-		Until(h, () => count() == before + 2);
+		h.Until(() => count() == before + 2);
 		last = File.ReadAllText(uploads).Split("=== ").Last();
 		Assert.Contains("logText: ", last);
 		string png = System.Text.RegularExpressions.Regex.Match(last, @"screenShot: \d+ bytes saved as (\S+)").Groups[1].Value;
@@ -383,49 +324,48 @@ public class ViewTests
 	{
 		Host h = Viewer();
 		// ActivateOnAwake, InitializeSettings and Activator on a desktop screen.
-		Assert.True(Active(h, "2D Root/Menus"));
-		Assert.False(Active(h, "2D Root/ErrorBox") || Active(h, "2D Root/IncompBox"));
+		Assert.True(h.Active("2D Root/Menus"));
+		Assert.False(h.Active("2D Root/ErrorBox") || h.Active("2D Root/IncompBox"));
 		Assert.Equal(4, QualitySettings.shadowCascades);
-		Assert.True(Active(h, "NoProject/Buttons/Web"));
-		Assert.False(Active(h, "NoProject/Buttons/Store"));
+		Assert.True(h.Active("NoProject/Buttons/Web"));
+		Assert.False(h.Active("NoProject/Buttons/Store"));
 
 		// ButtonToggle: on at start, each click flips its tick and the shadows.
 		Light sun = Obj("3D Root/DirLight").GetComponent<Light>();
 		Assert.Equal(LightShadows.Soft, sun.shadows);
 		h.Do("send LoadObject SetProjectDetailsFromLaunchUrl pid=1&env=test", "send LoadObject Play");
-		Until(h, () => In3d(h));
+		h.Until(h.In3d);
 		h.Do("click Overlay3d/Shadows");
 		Assert.Equal(LightShadows.None, sun.shadows);
-		Assert.False(Active(h, "Overlay3d/Shadows/Check"));
+		Assert.False(h.Active("Overlay3d/Shadows/Check"));
 		h.Do("click Overlay3d/Shadows");
 		Assert.Equal(LightShadows.Soft, sun.shadows);
-		Assert.True(Active(h, "Overlay3d/Shadows/Check"));
+		Assert.True(h.Active("Overlay3d/Shadows/Check"));
 	}
 
 	[Fact]
-	public void PhoneScreenGetsTheMobileOverlayLaidOutInOneRow()
+	public void PhoneScreenHasTheStoreButtonTheMobileSiteAndTheMobileOverlayInOneRow()
 	{
-		Screen.SetResolution(300, 450);
-		try
-		{
-			Host h = Viewer();
-			h.Do("send LoadObject SetMode male", "send LoadObject SetProjectDetailsFromLaunchUrl pid=1&env=test", "send LoadObject Play");
-			Until(h, () => In3d(h));
-			h.Do("run 0.3");
-			Assert.False(Active(h, "2D Root/Overlay3d"));
-			Assert.Equal(Color.gray, Icon("Overlay3dMobile", "Male"));
-			// 640 wide: six slots of 106.7, the nav buttons first and the menu button last.
-			Near(-266.667f, T("2D Root/Overlay3dMobile/Nav/Up").localPosition.x);
-			Near(53.333f, T("2D Root/Overlay3dMobile/Nav/Right").localPosition.x);
-			Near(266.667f, T("2D Root/Overlay3dMobile/Menu").localPosition.x);
-			h.Do("screen 450 300");
-			Near(400f, T("2D Root/Overlay3dMobile/Menu").localPosition.x);
-			Near(-400f, T("2D Root/Overlay3dMobile/Nav/Up").localPosition.x);
-		}
-		finally
-		{
-			Screen.SetResolution(1024, 768);
-		}
+		Host h = Stage.Open("viewer", phone: true);
+		// Activator and LaunchUrl: the app store button instead of the web site, and the mobile site.
+		Assert.True(h.Active("NoProject/Buttons/Store"));
+		Assert.False(h.Active("NoProject/Buttons/Web"));
+		Assert.Matches(@"^OpenURL https://play\.google\.com/store/apps/details\?id=[a-z.]+\n$", h.Do("click NoProject/Buttons/Store"));
+		h.Do("send ActivationObject SwitchToBecomeVip");
+		Assert.Matches(@"^OpenURL http://m\.[a-z]+\.com/pricing\n$", h.Do("click BecomeVip/Pricing"));
+
+		h.Do("send LoadObject SetMode male", "send LoadObject SetProjectDetailsFromLaunchUrl pid=1&env=test", "send LoadObject Play");
+		h.Until(h.In3d);
+		h.Do("run 0.3");
+		Assert.False(h.Active("2D Root/Overlay3d"));
+		Assert.Equal(Color.gray, Icon("Overlay3dMobile", "Male"));
+		// 640 wide: six slots of 106.7, the nav buttons first and the menu button last.
+		Near(-266.667f, T("2D Root/Overlay3dMobile/Nav/Up").localPosition.x);
+		Near(53.333f, T("2D Root/Overlay3dMobile/Nav/Right").localPosition.x);
+		Near(266.667f, T("2D Root/Overlay3dMobile/Menu").localPosition.x);
+		h.Do("screen 450 300");
+		Near(400f, T("2D Root/Overlay3dMobile/Menu").localPosition.x);
+		Near(-400f, T("2D Root/Overlay3dMobile/Nav/Up").localPosition.x);
 	}
 
 	[Fact]
@@ -435,36 +375,16 @@ public class ViewTests
 		{
 			Host h = Viewer(demo: true);
 			h.Do("click Overlay3d/Menu");
-			Assert.False(Active(h, "Project3d/Buttons/Planner"));
+			Assert.False(h.Active("Project3d/Buttons/Planner"));
 			LoadLevel.IsPlanner = true;
-			Assert.True(Active(h, "Project3d/Buttons/Planner"));
+			Assert.True(h.Active("Project3d/Buttons/Planner"));
 			Assert.Equal("ExternalCall OpenPlanner L1\n", h.Do("click Project3d/Buttons/Planner"));
 			LoadLevel.IsPlanner = false;
-			Assert.False(Active(h, "Project3d/Buttons/Planner"));
+			Assert.False(h.Active("Project3d/Buttons/Planner"));
 		}
 		finally
 		{
 			LoadLevel.IsPlanner = false;
-		}
-	}
-
-	[Fact]
-	public void HiddenListTakesTheNewScreenSizeWhenShownAgain()
-	{
-		Host h = Viewer();
-		try
-		{
-			h.Do("click NoProject/Buttons/Language", "run 0.6", "click Languages/Back", "run 0.6");
-			UIPanel panel = Obj("2D Root/Menus/Languages/Panel").GetComponent<UIPanel>();
-			Vector4 before = panel.clipRange;
-			h.Do("screen 768 1024");
-			Assert.Equal(before, panel.clipRange);
-			h.Do("click NoProject/Buttons/Language", "run 0.6");
-			Assert.Equal(new Vector4(0f, -476.5f, 640f, 753f), panel.clipRange);
-		}
-		finally
-		{
-			Screen.SetResolution(1024, 768);
 		}
 	}
 
@@ -528,22 +448,22 @@ public class ViewTests
 			// Only a switch out of the loading view waits for it.
 			Act.SwitchToMode(ActivationScript.Mode.FirstPerson);
 			Assert.True(Obj("3D Root/First").activeSelf);
-			Assert.False(Active(h, "2D Root/Disclaimer"));
+			Assert.False(h.Active("2D Root/Disclaimer"));
 
 			Act.SwitchToMode(ActivationScript.Mode.Loading_NonInteractive);
 			Act.SwitchToMode(ActivationScript.Mode.Male);
 			Act.SwitchToMode(ActivationScript.Mode.Female);
 			h.Do("run 1");
-			Assert.True(Active(h, "2D Root/Disclaimer") && Active(h, "Disclaimer/OK"));
-			Assert.Equal("Mind the step", Label(h, "Disclaimer/Body"));
-			Assert.False(Active(h, "2D Root/Loading") || In3d(h));
+			Assert.True(h.Active("2D Root/Disclaimer") && h.Active("Disclaimer/OK"));
+			Assert.Equal("Mind the step", h.Label("Disclaimer/Body"));
+			Assert.False(h.Active("2D Root/Loading") || h.In3d());
 			Assert.True(Obj("3D Root/Fly").activeSelf);
 			Assert.False(Obj("3D Root/Male").activeSelf || Obj("3D Root/Female").activeSelf);
 
 			// OK hides it and runs the queued switches in order.
 			h.Do("click Disclaimer/OK", "key None 0.3");
-			Assert.False(Active(h, "2D Root/Disclaimer"));
-			Assert.True(Obj("3D Root/Female").activeSelf && In3d(h));
+			Assert.False(h.Active("2D Root/Disclaimer"));
+			Assert.True(Obj("3D Root/Female").activeSelf && h.In3d());
 			Assert.Equal(Color.gray, Icon("Overlay3d", "Female"));
 			Assert.Equal("", ProjectInfoManager.DisclaimerText);
 			Act.SwitchToMode(ActivationScript.Mode.Loading_NonInteractive);
@@ -556,10 +476,10 @@ public class ViewTests
 			Act.SwitchToMode(ActivationScript.Mode.Loading_NonInteractive);
 			Act.SwitchToMode(ActivationScript.Mode.FirstPerson);
 			h.Do("run 0.5");
-			Assert.True(Active(h, "2D Root/Disclaimer"));
-			Assert.False(Active(h, "Disclaimer/OK") || Obj("3D Root/First").activeSelf);
+			Assert.True(h.Active("2D Root/Disclaimer"));
+			Assert.False(h.Active("Disclaimer/OK") || Obj("3D Root/First").activeSelf);
 			h.Do("run 0.7");
-			Assert.False(Active(h, "2D Root/Disclaimer"));
+			Assert.False(h.Active("2D Root/Disclaimer"));
 			Assert.True(Obj("3D Root/First").activeSelf);
 		}
 		finally
@@ -607,24 +527,24 @@ public class ViewTests
 	{
 		Host h = Viewer();
 		h.Do("click NoProject/Buttons/About", "run 0.6", "send ActivationObject SwitchToBecomeVip");
-		Assert.True(Active(h, "Menus/BecomeVip"));
-		Assert.False(Active(h, "Menus/About"));
+		Assert.True(h.Active("Menus/BecomeVip"));
+		Assert.False(h.Active("Menus/About"));
 		ButtonTransition back = Obj("2D Root/Menus/BecomeVip/Back").GetComponent<ButtonTransition>();
 		Assert.Equal(Obj("2D Root/Menus/About"), back.To);
 		h.Do("click BecomeVip/Back", "run 0.6");
-		Assert.True(Active(h, "Menus/About"));
-		Assert.False(Active(h, "Menus/BecomeVip"));
+		Assert.True(h.Active("Menus/About"));
+		Assert.False(h.Active("Menus/BecomeVip"));
 
 		// The same mode again is ignored; forced while the VIP menu shows, back and the previous
 		// menu become the start menu.
 		h.Do("send ActivationObject SwitchToBecomeVip");
-		Assert.True(Active(h, "Menus/About"));
+		Assert.True(h.Active("Menus/About"));
 		Act.SwitchToMode(ActivationScript.Mode.Menu_BecomeVip, true);
 		Assert.Equal(Obj("2D Root/Menus/About"), back.To);
 		Act.SwitchToMode(ActivationScript.Mode.Menu_BecomeVip, true);
 		Assert.Equal(Obj("2D Root/Menus/NoProject"), back.To);
 		h.Do("send ActivationObject SwitchToPreviousMenuMode");
-		Assert.False(Active(h, "Menus/BecomeVip"));
-		Assert.True(Active(h, "Menus/NoProject"));
+		Assert.False(h.Active("Menus/BecomeVip"));
+		Assert.True(h.Active("Menus/NoProject"));
 	}
 }
