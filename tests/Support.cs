@@ -39,14 +39,13 @@ public static class Stage
 		return port;
 	}
 
-	/// Opens a scene on a clean engine; fresh saved prefs unless keepPrefs (the next start of the app),
+	/// Opens a scene on a clean engine (Host.Build resets it); fresh saved prefs unless keepPrefs (the next start of the app),
 	/// with the server's compatibility answer (null: by version), the network state and a desktop or
 	/// phone-sized screen.
 	public static Host Open(string scene, bool keepPrefs = false, bool web = false, string compat = null, bool offline = false, bool phone = false)
 	{
 		StandInServer server = Server;
 		server.Compatibility = compat;
-		EngineLoop.Reset();
 		Facebook.Unity.FB.LogOut();	// the SDK's session outlives an engine reset
 		Application.SetWebPlayer(web);
 		Screen.SetResolution(phone ? 300 : 1024, phone ? 450 : 768);
