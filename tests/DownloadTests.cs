@@ -150,6 +150,8 @@ public class DownloadTests
 		h.Until(() => h.In3d() && Named("sofa_1(Clone)").Length == 1);
 		Assert.Equal(3, Levels().Entries.Count);
 		Assert.Single(Named("DbLevel_Level"));
+		// The saved camera states went with the levels: the level starts where its file says.
+		Assert.Contains("GetCameraCallback 100 120 45", h.Do("send LoadObject GetCamera"));
 	}
 
 	[Fact]

@@ -144,7 +144,7 @@ public class UIPopupList : MonoBehaviour
 
 	[SerializeField] string mSelectedItem;
 
-	/// Setting a different item shows it on textLabel and calls onSelectionChange.
+	/// Setting a different item shows it on textLabel and calls onSelectionChange; clearing it (null) tells nobody.
 	public string selection
 	{
 		get { return mSelectedItem; }
@@ -152,6 +152,7 @@ public class UIPopupList : MonoBehaviour
 		{
 			if (mSelectedItem == value) return;
 			mSelectedItem = value;
+			if (value == null) return;
 			if (textLabel != null) textLabel.text = value;
 			if (onSelectionChange != null) onSelectionChange(value);
 		}
