@@ -266,6 +266,8 @@ public partial class Host
 		Set(C<SaveInputOnSignIn>("SignIn/Email"), "m_playerPrefsType", SaveInputOnSignIn.PlayerPrefsEnum.UserEmail);
 		Set(C<SaveInputOnSignIn>("SignIn/Password"), "m_playerPrefsType", SaveInputOnSignIn.PlayerPrefsEnum.UserPassword, "m_clearOnSignOut", true);
 		Obj(M + "/SignIn/Button");
+		Label(M + "/SignIn/Facebook", "SignInFacebook");
+		Obj(M + "/SignIn/Facebook", typeof(UILocalize));
 		Label("!" + M + "/SignIn/Loading", "...");
 		Label("!" + M + "/SignIn/Error", "");
 		Obj(M + "/SignIn/Error", typeof(UILocalize));
@@ -340,6 +342,7 @@ public partial class Host
 	void WireButtons(ActivationScript act)
 	{
 		OnClick("NoProject/Buttons/Demo", go => act.LoadDemoProject());
+		OnClick("SignIn/Facebook", go => SignInManager.Instance.SignInWithFacebook());
 		OnClick("Project3d/Buttons/View3d", act.SwitchTo3dView);
 		OnClick("Project3d/Buttons/Media", act.SwitchToMediaView);
 		OnClick("Project3d/Buttons/Planner", go => act.LaunchHomeDesigner());

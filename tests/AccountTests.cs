@@ -76,7 +76,7 @@ public class AccountTests
 		try
 		{
 			Host h = Stage.Open("viewer");
-			h.Do("send _SignInManager SignInWithFacebook");
+			h.Do("click NoProject/Buttons/SignIn", "run 1", "click SignIn/Facebook");
 			h.Until(SignedIn);
 			Assert.Equal("ben@example.com", h.Label("NoProject/Email"));
 			Assert.Equal("100002", PlayerPrefs.GetString("facebookId"));

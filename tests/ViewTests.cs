@@ -268,6 +268,8 @@ public class ViewTests
 			Assert.Equal("Version 2.5.0", h.Label("About/Version"));
 			h.Do("click Overlay3d/Menu");
 			Assert.Equal("Family house", h.Label("Project3d/Title"));
+			ProjectInfoManager.ProjectTitle = "Family house " + new string('x', 90);
+			Assert.Matches(@"^Family house x+\.\.\.$", h.Label("Project3d/Title"));	// cut to the label's width
 			Assert.Equal("10 / 10", h.Label("Project3d/Items"));
 			Assert.Equal("10 / 10", h.Label("Loading/Items"));
 		}
