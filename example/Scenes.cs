@@ -121,6 +121,8 @@ public partial class Host
 		Controller("3D Root/First", 60f, 30f, 80f, typeof(NavWheel), typeof(NavSlider), typeof(FPSInputControllerMod));
 		Obj("3D Root/First/Camera", Cam, typeof(KeyboardLook)).transform.localPosition = new Vector3(0f, 1.6f, 0f);
 		Objs("3D Root", "Male Female", typeof(NavWheel), typeof(ThirdPersonControllerMod));
+		foreach (string walker in new[] { "First", "Male", "Female" })	// a person's width, height and step
+			Set(C<CharacterController>("3D Root/" + walker), "radius", 0.3f, "height", 1.8f, "stepOffset", 0.3f);
 		Obj("3D Root/ThirdCam", Cam);
 		Obj("3D Root/MediaCam", Cam);
 

@@ -108,6 +108,7 @@ public class ViewTests
 		Host h = Viewer(demo: true);
 		h.Do("click Overlay3d/Modes/First");
 		Transform first = T("3D Root/First"), camera = T("3D Root/First/Camera");
+		h.Do("key RightArrow 1.5");	// from 315 degrees to 90, where the walks below meet no wall
 		Vector3 start = first.position;
 		float yaw = first.eulerAngles.y * Mathf.Deg2Rad;
 		h.Do("key UpArrow 1");
@@ -137,6 +138,13 @@ public class ViewTests
 		Vector3 turned = male.GetComponent<ThirdPersonControllerMod>().GetMoveDirection();
 		Assert.True(Vector3.Dot(dir, turned) < 0.94f);
 		Near(turned, male.forward);
+
+		// Walls stop the walker its radius short (wall 15's face is at z 4.85); the kitchen floor,
+		// 20 cm up and within its step, lifts it.
+		h.Do("click Overlay3d/Modes/First", "click Nav/Center", "key RightArrow 0.5", "key UpArrow 5");
+		Near(new Vector3(1f, 0f, 4.55f), first.position);
+		h.Do("key RightArrow 1", "key UpArrow 2.5");
+		Near(0.2f, first.position.y, 0.01f);
 	}
 
 	[Fact]

@@ -4,10 +4,12 @@ using UnityEngine;
 /// First-person walk controller: each frame the NavWheel's Vertical axis walks the controller
 /// forward or back (not while Shift is held, when KeyboardLook tilts the view with that axis) and
 /// its Horizontal axis turns it; the camera's field of view follows the NavSlider. The NavWheel's
-/// centre button returns to the pose given by SetStart. Transforms are moved directly.
+/// centre button returns to the pose given by SetStart. Walking goes through the CharacterController,
+/// which the level's colliders stop and carry.
 /// </summary>
 [RequireComponent(typeof(NavWheel))]
 [RequireComponent(typeof(NavSlider))]
+[RequireComponent(typeof(CharacterController))]
 public class FPSInputControllerMod : MonoBehaviour
 {
 	[SerializeField] private float m_walkSpeed = 1.5f;	// scene units per second at full axis
@@ -127,7 +129,7 @@ public class FPSInputControllerMod : MonoBehaviour
 		{
 			float yaw = transform.localEulerAngles.y * Mathf.Deg2Rad;
 			Vector3 forward = new Vector3(Mathf.Sin(yaw), 0.0f, Mathf.Cos(yaw));
-			transform.localPosition += forward * (walk * m_walkSpeed * Time.deltaTime);
+			GetComponent<CharacterController>().Move(forward * (walk * m_walkSpeed * Time.deltaTime));
 		}
 	}
 

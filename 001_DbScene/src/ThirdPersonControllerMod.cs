@@ -3,10 +3,11 @@ using UnityEngine;
 /// <summary>
 /// Person walk controller (male and female figures): each frame the NavWheel's Horizontal axis
 /// turns the move direction and its Vertical axis walks along it, and the figure faces its move
-/// direction. The NavWheel's centre button returns to the pose given by SetStart. Transforms are
-/// moved directly.
+/// direction. The NavWheel's centre button returns to the pose given by SetStart. Walking goes
+/// through the CharacterController, which the level's colliders stop and carry.
 /// </summary>
 [RequireComponent(typeof(NavWheel))]
+[RequireComponent(typeof(CharacterController))]
 public class ThirdPersonControllerMod : MonoBehaviour
 {
 	[SerializeField] private float m_walkSpeed = 1.5f;	// scene units per second at full axis
@@ -81,7 +82,7 @@ public class ThirdPersonControllerMod : MonoBehaviour
 		}
 		if (Mathf.Abs(walk) > 0.005f)
 		{
-			transform.localPosition += m_moveDirection * (walk * m_walkSpeed * Time.deltaTime);
+			GetComponent<CharacterController>().Move(m_moveDirection * (walk * m_walkSpeed * Time.deltaTime));
 		}
 		FaceMoveDirection();
 	}

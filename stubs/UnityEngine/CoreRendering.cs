@@ -1,7 +1,7 @@
 // Stands in for the game engine's rendering and scene-component types (UnityEngine: Mesh, MeshFilter,
 // Renderer, MeshRenderer, Material, Shader, Texture, Texture2D, TextAsset, Camera, Light, RenderSettings,
-// QualitySettings, AudioListener, AudioClip, BoxCollider, MeshCollider). Nothing is drawn: the
-// objects hold what they are given, and renderer bounds are computed for real.
+// QualitySettings, AudioListener, AudioClip, BoxCollider, MeshCollider, CharacterController). Nothing is
+// drawn: the objects hold what they are given, and renderer bounds and walker moves are computed for real.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -335,7 +335,84 @@ namespace UnityEngine
 
 	public class MeshCollider : Component
 	{
-		public Mesh sharedMesh { get; set; }
+		Mesh m_mesh;
+
+		/// Unset, it is the mesh of the object's MeshFilter, as when the engine adds the collider.
+		public Mesh sharedMesh
+		{
+			get
+			{
+				MeshFilter filter = m_mesh == null ? GetComponent<MeshFilter>() : null;
+				if (filter != null) m_mesh = filter.sharedMesh;
+				return m_mesh;
+			}
+			set { m_mesh = value; }
+		}
+	}
+
+	/// A walker's collider; its position is the figure's feet. Move sweeps the body (from stepOffset
+	/// to height above the feet) along the motion's horizontal part and stops it radius short of the
+	/// first triangle of an active MeshCollider that it would cross; the figure then stands on the
+	/// highest MeshCollider surface under its centre or leading edge that is at most stepOffset above
+	/// its feet (none: it keeps its height). No other physics.
+	public class CharacterController : Component
+	{
+		public float radius = 0.5f;
+		public float height = 2f;
+		public float stepOffset = 0.3f;
+
+		public void Move(Vector3 motion)
+		{
+			List<Vector3> triangles = ColliderTriangles();
+			Vector3 feet = transform.position;
+			Vector3 flat = new Vector3(motion.x, 0f, motion.z);
+			float length = flat.magnitude;
+			Vector3 direction = length > 0f ? flat / length : Vector3.zero;
+			for (int i = 0; i < 3 && length > 0f; i++)
+			{
+				Vector3 from = feet + Vector3.up * Mathf.Lerp(stepOffset + 0.01f, height - 0.01f, i / 2f);
+				length = Mathf.Min(length, Mathf.Max(0f, Cast(triangles, from, direction) - radius));
+			}
+			feet += direction * length + Vector3.up * motion.y;
+			float ground = float.NegativeInfinity;
+			foreach (Vector3 at in new[] { feet, feet + direction * radius })
+				ground = Mathf.Max(ground, at.y + stepOffset - Cast(triangles, at + Vector3.up * stepOffset, Vector3.down));
+			if (!float.IsInfinity(ground)) feet.y = ground;
+			transform.position = feet;
+		}
+
+		/// The world corners of every triangle of the active MeshColliders, three by three.
+		static List<Vector3> ColliderTriangles()
+		{
+			List<Vector3> corners = new List<Vector3>();
+			foreach (MeshCollider collider in Object.FindObjectsOfType<MeshCollider>())
+			{
+				Mesh mesh = collider.sharedMesh;
+				if (mesh == null) continue;
+				Vector3[] vertices = mesh.vertices;
+				Matrix4x4 toWorld = collider.transform.localToWorldMatrix;
+				foreach (int index in mesh.triangles) corners.Add(toWorld.MultiplyPoint3x4(vertices[index]));
+			}
+			return corners;
+		}
+
+		/// Distance along the ray to the nearest triangle it crosses, from either side (infinity if none).
+		static float Cast(List<Vector3> corners, Vector3 from, Vector3 direction)
+		{
+			float nearest = float.PositiveInfinity;
+			for (int i = 0; i + 2 < corners.Count; i += 3)
+			{
+				Vector3 edge1 = corners[i + 1] - corners[i], edge2 = corners[i + 2] - corners[i];
+				Vector3 p = Vector3.Cross(direction, edge2);
+				float det = Vector3.Dot(edge1, p);
+				if (Mathf.Abs(det) < 1e-9f) continue;
+				Vector3 s = from - corners[i];
+				Vector3 q = Vector3.Cross(s, edge1);
+				float u = Vector3.Dot(s, p) / det, v = Vector3.Dot(direction, q) / det, t = Vector3.Dot(edge2, q) / det;
+				if (u >= 0f && v >= 0f && u + v <= 1f && t >= 0f && t < nearest) nearest = t;
+			}
+			return nearest;
+		}
 	}
 
 }
