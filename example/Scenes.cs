@@ -15,8 +15,7 @@ public partial class Host
 		item.GetComponent<BoxCollider>().size = new Vector3(600f, 100f, 1f);
 		Obj(name + "/Background", Spr);
 		Obj(name + "/Texture", typeof(UITexture)).transform.localScale = new Vector3(80f, 80f, 1f);
-		// A label's scale is its font size (24 px), which FitTextIntoLabel measures against its line width.
-		Label(name + "/Label", "").transform.localScale = new Vector3(24f, 24f, 1f);
+		Label(name + "/Label", "").transform.localScale = FontSize;
 		Obj(name + "/Icon", Spr);
 		Set(item.GetComponent<ListItemScript>(), "m_useTexture", useTexture, "m_iconType", ListItemScript.IconTypeEnum.Check,
 			"m_background", name + "/Background", "m_texture", name + "/Texture", "m_label", name + "/Label", "m_icon", name + "/Icon");

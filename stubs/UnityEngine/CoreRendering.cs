@@ -342,9 +342,9 @@ namespace UnityEngine
 		{
 			get
 			{
-				MeshFilter filter = m_mesh == null ? GetComponent<MeshFilter>() : null;
-				if (filter != null) m_mesh = filter.sharedMesh;
-				return m_mesh;
+				if (m_mesh != null) return m_mesh;
+				MeshFilter filter = GetComponent<MeshFilter>();
+				return filter != null ? filter.sharedMesh : null;
 			}
 			set { m_mesh = value; }
 		}
