@@ -118,6 +118,11 @@ public class StartTests
 		Assert.Contains("SetPlaying is called", log);
 		Assert.Contains("ShowBlankScreen()", log);
 		Assert.Contains("Invalid input for SetWallHeight(): 'high'", log);
+		try
+		{
+			Assert.DoesNotContain("SetPlaying is called", host.Do("send LoadObject SetDebugMode false", "send LoadObject SetPlaying", "log"));
+		}
+		finally { LogUtil.DebugMode = true; }
 
 		host.Do("send LoadObject SetLanguage de");
 		Assert.Equal("Deutsch", Localization.instance.currentLanguage);

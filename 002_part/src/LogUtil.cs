@@ -20,6 +20,7 @@ public class LogUtil
 
     public static void Debug(string msg)
     {
+        if (!m_debugMode) return;
         msg = "[" + Time.time.ToString() + "]  DEBUG: " + msg;
         // m_logText starts null, and C# concatenation treats null as empty, so the first entry
         // needs no setup.
