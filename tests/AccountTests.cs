@@ -100,8 +100,24 @@ public class AccountTests
 			string log = "";
 			signedOut.Until(() => (log += signedOut.Do("log")).Contains("Sign in completed"));
 			Assert.False(SignedIn());
+			Assert.Contains("Setting signinstate=False", log);	// the busy state ends with the request
 		}
 		finally { Stage.Server.BrowserUser = Anna; }
+	}
+
+	[Fact]
+	public void DestroyedMenusLetGoOfTheSessionAndPageEvents()
+	{
+		Host h = Stage.Open("viewer");
+		h.Do("click NoProject/Buttons/Language", "run 0.6");	// the list's panel wakes
+		UnityEngine.Object.Destroy(Stage.Obj("2D Root/Menus"));
+		UnityEngine.Object.Destroy(Stage.Obj("2D Root/Loading"));
+		h.Do("run 0.1");
+		var handlers = new Delegate[] { SignInManager.Instance.onSignInStateChange, ProjectInfoManager.onTitleChange, UrlManager.onEnvironmentChange,
+			LoadLevel.onIsPlannerChanged, UnityEngine.Object.FindObjectOfType<ActivationScript>().onResolutionChange,
+			UnityEngine.Object.FindObjectOfType<BundleLoader>().onNumItemsChanged };
+		Assert.DoesNotContain(handlers.Where(d => d != null).SelectMany(d => d.GetInvocationList()),
+			d => d.Target is UnityEngine.Object o && o == null);
 	}
 
 	[Fact]

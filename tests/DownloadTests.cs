@@ -234,6 +234,7 @@ public class DownloadTests
 	public void FixturesAndMaterialsAreInBeforeTheLevelShowsAndTheBarOnlyMovesForward()
 	{
 		Host h = Stage.Open("viewer");
+		h.Do("run 1");	// downloads an earlier test cancelled land first
 		Caching.CleanCache();	// a first start: no bundle is cached yet
 		Play(h, "pid=1");
 		float last = 0f;
@@ -269,7 +270,9 @@ public class DownloadTests
 		h.Do("click LoadCam/Cancel", "run 0.6");
 		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
-		// A new start is not held back; the furniture button stops the bundles not yet cached.
+		// A new start is not held back; the furniture button stops the bundles not yet cached
+		// (once the cancelled downloads have landed in the cache that is then cleaned).
+		h.Do("run 1");
 		Caching.CleanCache();
 		Play(h, "pid=1");
 		h.Until(() => h.Active("2D Root/Loading"), step: 0f);
@@ -314,15 +317,23 @@ public class DownloadTests
 		Assert.Empty(Named("DbLevel_Level"));
 	}
 
+	const string Meta = "<GET_PROJECT_META_RSP><INCLUDE_WALK>true</INCLUDE_WALK><PROJECT_URL>http://files.example/projects/bad.xml</PROJECT_URL>"
+		+ "<UNITY_BASE_URL>http://bundles.example/</UNITY_BASE_URL><ITEM_BASE_URL>http://items.example/</ITEM_BASE_URL>"
+		+ "<PROFILE_URL>http://files.example/profiles/1.xml</PROFILE_URL></GET_PROJECT_META_RSP>";
+
+	/// A server giving the meta above, no images, a bare profile and this project XML.
+	static FakeServer Project(string projectXml)
+	{
+		return new FakeServer((service, path) => service == "get_project_meta" ? FakeServer.Text(200, Meta)
+			: path.EndsWith(".png") ? FakeServer.Text(404, "") : path.Contains("/profiles/") ? FakeServer.Text(200, "<GET_PROFILE_RSP/>")
+			: (200, Gzip(projectXml)));
+	}
+
 	[Fact]
 	public void UnreadableProjectXmlReturnsToTheMenu()
 	{
 		Host h = Stage.Open("viewer");
-		const string meta = "<GET_PROJECT_META_RSP><INCLUDE_WALK>true</INCLUDE_WALK><PROJECT_URL>http://files.example/projects/bad.xml</PROJECT_URL>"
-			+ "<UNITY_BASE_URL>http://bundles.example/</UNITY_BASE_URL><ITEM_BASE_URL>http://items.example/</ITEM_BASE_URL>"
-			+ "<PROFILE_URL>http://files.example/profiles/1.xml</PROFILE_URL></GET_PROJECT_META_RSP>";
-		using (new FakeServer((service, path) => service == "get_project_meta" ? FakeServer.Text(200, meta)
-			: path.EndsWith(".png") ? FakeServer.Text(404, "") : (200, Gzip("<GET_PROJECT_INFO_RSP><NAME>Broken"))))
+		using (Project("<GET_PROJECT_INFO_RSP><NAME>Broken"))
 		{
 			Play(h, "pid=1");
 			h.Until(() => h.Do("log").Contains("LoadLevelDetails did NOT finish successfully"));
@@ -330,5 +341,29 @@ public class DownloadTests
 		h.Do("run 0.5");
 		Assert.True(h.Active("Menus/NoProject"));
 		Assert.Empty(Named("DbLevel_Level"));
+	}
+
+	[Fact]
+	public void ProjectWithoutItsNewestLevelShowsTheFirstAndOneWithoutLevelsReturnsToTheMenu()
+	{
+		Host h = Stage.Open("viewer");
+		const string plot = "<LEVEL_INFO><LEVEL_DETAILS><LEVEL_KEY>E1</LEVEL_KEY><NAME>Plot</NAME><HEIGHT>250</HEIGHT></LEVEL_DETAILS></LEVEL_INFO>";
+		using (Project("<GET_PROJECT_INFO_RSP><NAME>Plot</NAME><NEWEST_LEVEL_KEY>E9</NEWEST_LEVEL_KEY>" + plot + "</GET_PROJECT_INFO_RSP>"))
+		{
+			Play(h, "pid=1");
+			h.Until(() => h.Active("_ShowLevelErrorBox"));	// the empty level was shown
+		}
+		Assert.Equal("Plot", Levels().selection);
+		Dismiss(h, "_ShowLevelErrorBox");
+		h.Do("send LoadObject StopAndClean");
+		using (Project("<GET_PROJECT_INFO_RSP><NAME>Empty</NAME></GET_PROJECT_INFO_RSP>"))
+		{
+			Play(h, "pid=1");
+			h.Until(() => h.Do("log").Contains("Project has no level"));
+		}
+		h.Do("run 0.5");
+		Assert.True(h.Active("Menus/NoProject"));
+		Play(h, "pid=1");
+		h.Until(h.In3d);
 	}
 }

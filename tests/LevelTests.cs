@@ -149,6 +149,12 @@ public class LevelTests
 		Assert.DoesNotContain(left16, t => Centre(t).z > 2.6f && Centre(t).z < 3.5f && Centre(t).y > 0);
 		Assert.Equal((4.85f - 0.1f) * 1.551f - 0.9f * 1.5f, Area(left16), 2);
 		Assert.Null(level.MainTransform.GetComponentsInChildren<MeshFilter>().FirstOrDefault(m => m.name.StartsWith("ceiling")));
+		// A point below the cut leaves its own walls uncut; the others are still cut.
+		level = Build(HouseLevel(0).Replace("<X>700</X><Y>0</Y></POINT>", "<X>700</X><Y>0</Y><HEIGHT>100</HEIGHT></POINT>"), 1.5f);
+		Assert.Equal(1.5f, World(Mesh(level, "wall_wall_left_wall16")).Max(v => v.y), 3);
+		var low13 = World(Mesh(level, "wall_wall_left_wall13"));
+		Assert.Equal(1f, low13.Where(v => v.z < 1f).Max(v => v.y), 1);
+		Assert.Equal(2.5f, low13.Max(v => v.y), 1);
 	}
 
 	[Fact]
@@ -174,6 +180,8 @@ public class LevelTests
 			+ host.Do("show _ShowLevelErrorBox");
 		Assert.Contains("_ShowLevelErrorBox: active", shown);
 		Assert.Contains("no walls, floors or items", shown);
+		host.Do("click _ShowLevelErrorBox/Button");
+		host.Until(host.In3d);
 
 		string xml = HouseLevel(0).Replace("<DIVIDER_DATA>",
 			"<WALL_DATA><WALL_ID>30</WALL_ID><STARTS_AT>1</STARTS_AT><ENDS_AT>99</ENDS_AT><THICKNESS>10</THICKNESS></WALL_DATA><DIVIDER_DATA>");

@@ -168,9 +168,9 @@ public class ButtonTransition : MonoBehaviour
 	
 	private Vector3 GetStartPositionOfTo(Vector3 origPos)
 	{
-		// To enters from the opposite side: for SlideLeft it starts at (+1024, 0, -z), with z
-		// negated as well.
-		return -1f * GetEndPositionOfFrom(origPos);
+		// To enters from the opposite side: for SlideLeft it starts at (+1024, 0, z), z kept.
+		Vector3 start = -1f * GetEndPositionOfFrom(origPos);
+		return new Vector3(start.x, start.y, origPos.z);
 	}
 	
 	private Vector3 GetEndPositionOfTo(Vector3 origPos)

@@ -81,9 +81,17 @@ public class DynamicList : MonoBehaviour {
 		
 		// Any sign-in change drops the built items, so the next DisplayList rebuilds them for the
 		// new account state.
-		SignInManager.Instance.onSignInStateChange += (bool isSignedIn) => {
-			RemoveButtons();
-		};
+		SignInManager.Instance.onSignInStateChange += OnSignInStateChange;
+	}
+	
+	private void OnSignInStateChange (bool isSignedIn) {
+		RemoveButtons();
+	}
+	
+	private void OnDestroy () {
+		if(SignInManager.HasInstance){
+			SignInManager.Instance.onSignInStateChange -= OnSignInStateChange;
+		}
 	}
 	
 	public void DisplayList () {

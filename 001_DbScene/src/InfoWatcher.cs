@@ -63,6 +63,17 @@ public class InfoWatcher : MonoBehaviour {
 		}
 	}
 
+	private void OnDestroy () {
+		ProjectInfoManager.onTitleChange -= ChangeInfo;
+		if(m_bundleLoader != null){
+			m_bundleLoader.onNumItemsChanged -= ChangeNumItems;
+		}
+		if(SignInManager.HasInstance){
+			SignInManager.Instance.onSignInStateChange -= OnSignInStateChange;
+		}
+		UrlManager.onEnvironmentChange -= OnEnvironmentChange;
+	}
+
 	private void ChangeInfo (string newText) {
 		RsNguiUtils.FitTextIntoLabel(newText, m_label, "...");
 	}

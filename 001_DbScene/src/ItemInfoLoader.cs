@@ -109,9 +109,9 @@ public class ItemInfoLoader : MonoBehaviour {
 
             XMLMiniReader.XMLNode rspNode = rsp.GetRspNode("GET_ITEM_INFO_RSP");
             if (rspNode != null) {
-                // Add throws if the url is already present; the started-set check above keeps each
-                // url to one successful load.
-                m_infos.Add(url, rspNode);
+                // A load started again after ClearCache may finish for a url already present; the
+                // later reply replaces the earlier one.
+                m_infos[url] = rspNode;
                 ApplyInfoToLoadedItems();
             } else {
                 m_infosFailedLoading.Add(url);

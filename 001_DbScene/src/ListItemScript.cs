@@ -84,6 +84,7 @@ public class ListItemScript : MonoBehaviour {
 					}
 				}
 				if(UseTexture && (m_entry == null || m_entry.ThumbnailUrl != value.ThumbnailUrl)){
+					StopAllCoroutines();
 					StartCoroutine(LoadAndSetTexture(value.ThumbnailUrl));
 				}
 				// The checkmark visibility follows Selected only for the Check icon type.

@@ -289,9 +289,10 @@ public class LoadLevel : MonoBehaviour
 				string[] queryVariables = launchUrlQueryStr.Split(new char[] {'&'}, System.StringSplitOptions.RemoveEmptyEntries);
 				foreach (var queryVariable in queryVariables)
 				{
-					// Each pair must contain '='. A name without a value makes nameValue[1] throw.
-					// A value that itself contains '=' is cut at the second '='.
+					// A name without '=' is skipped. A value that itself contains '=' is cut at
+					// the second '='.
 					string[] nameValue = queryVariable.Split(new char[] {'='});
+					if (nameValue.Length < 2) continue;
 					if (nameValue[0] == "ctxt")
 					{
 						m_ctxt = nameValue[1];
@@ -495,7 +496,7 @@ public class LoadLevel : MonoBehaviour
 			{
 				// The coroutine waits until the user dismisses the box, that is until its object
 				// is destroyed or deactivated, before changing menu.
-				while (errorBox.gameObject != null && errorBox.gameObject.activeSelf)
+				while (errorBox != null && errorBox.gameObject.activeSelf)
 				{
 					yield return null;
 				}
@@ -963,7 +964,7 @@ public class LoadLevel : MonoBehaviour
 		if (!string.IsNullOrEmpty(m_levelDetailsXml))
 		{
 			XMLMiniReader.XMLNode rootNode = XMLMiniReader.XMLParser.Parse(m_levelDetailsXml);
-			LogUtil.Debug("LoadLevelDetails(): LEVEL_DETAILS xml parsed (root node name = '" + rootNode.GetValue("LEVEL_DETAILS>0>_name") + "')");
+			LogUtil.Debug("LoadLevelDetails(): LEVEL_DETAILS xml parsed (root node name = '" + rootNode?.GetValue("LEVEL_DETAILS>0>_name") + "')");
 			if (rootNode != null)
 			{
 				m_parsedXmlDone = true;
@@ -1062,7 +1063,7 @@ public class LoadLevel : MonoBehaviour
 			// popup.
 			ClearLevelData(true);
 			string currentLabel = null;
-			foreach (var levelNode in levelInfoList)
+			foreach (var levelNode in levelInfoList ?? new XMLMiniReader.XMLNodeList())
 			{
 				string levelKey = levelNode.GetValue("LEVEL_DETAILS>0>LEVEL_KEY>0>_text");
 				XMLMiniReader.XMLNode levelDetailsNode = levelNode.GetNode("LEVEL_DETAILS>0");
@@ -1085,15 +1086,20 @@ public class LoadLevel : MonoBehaviour
 				m_levelDetails.Add(levelKey, levelDetailsNode);
 				m_levelKeys.Add(levelLabel, levelKey);
 				
-				if (levelKey == newestLevel)
+				if (levelKey == newestLevel || currentLabel == null)
 				{
 					currentLabel = levelLabel;
 				}
 			}
 
-			// This is null when no level matches NEWEST_LEVEL_KEY. Setting it fires OnLevelChange,
-			// which starts ShowLevel.
+			// The level of NEWEST_LEVEL_KEY, else the first one. Setting it fires OnLevelChange,
+			// which starts ShowLevel; with no level at all nothing is shown and the locks go.
 			m_levelList.selection = currentLabel;
+			if (currentLabel == null)
+			{
+				ResetProgLocks("Project has no level");
+				m_activationScript.SwitchToPreviousMenuMode();
+			}
 			m_projectNode = null;
 			System.GC.Collect();
 			LogUtil.Info("Project node set to null [" + MemoryManager.GetMemoryUsage() + "]");
@@ -1262,7 +1268,7 @@ public class LoadLevel : MonoBehaviour
 			if (levelIsEmpty)
 			{
 				var errorBox = RefManager.DisplayClonedErrorBox("_ShowLevelErrorBox", Localization.instance.Get("ErrorNoGeometryNorItems"));
-				while (errorBox.gameObject != null && errorBox.gameObject.activeSelf)
+				while (errorBox != null && errorBox.gameObject.activeSelf)
 				{
 					yield return null;
 				}

@@ -23,6 +23,12 @@ public class MenuPanelClippingUpdater : MonoBehaviour {
 		}
 	}
 	
+	private void OnDestroy () {
+		if(m_activationScript != null){
+			m_activationScript.onResolutionChange -= OnResolutionChange;
+		}
+	}
+	
 	private void OnEnable () {
 		if(m_updateOnEnable){
 			m_updateOnEnable = false;

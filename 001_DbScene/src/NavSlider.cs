@@ -58,6 +58,7 @@ public class NavSlider : MonoBehaviour {
 
     public void SetZoomControls(ZoomControls zoomControls) {
         if (zoomControls != null) {
+            if (m_zoomControls != null) SetZoomControls(null);
             m_zoomControls = zoomControls;
             m_zoomControls.AddOnValueChangeCallback(OnValueChanged);
             SliderValue = m_sliderValue;

@@ -44,6 +44,13 @@ public class ObjectStateManager : MonoBehaviour {
         }
     }
     
+    private void OnDestroy() {
+        if (SignInManager.HasInstance) {
+            SignInManager.Instance.onSignInStateChange -= CheckSigninState;
+        }
+        LoadLevel.onIsPlannerChanged -= CheckIsPlanner;
+    }
+
     private void OnEnable() {
         // Reposition table whenever shown in case menu items have been added/removed
         if (m_tableOfObjects != null) {

@@ -55,6 +55,12 @@ public class SaveInputOnSignIn : MonoBehaviour {
         SignInManager.Instance.onSignInStateChange += OnSignInStateChange;
     }
 
+    private void OnDestroy() {
+        if (SignInManager.HasInstance) {
+            SignInManager.Instance.onSignInStateChange -= OnSignInStateChange;
+        }
+    }
+
     private void OnEnable() {
         if (m_input.isPassword) {
             if (m_selectOnEnable) {

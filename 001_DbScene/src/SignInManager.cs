@@ -102,6 +102,15 @@ public sealed class SignInManager : MonoBehaviour
 		}
 	}
 
+	/// <summary>
+	/// Whether a live SignInManager exists, so a destroyed listener can let go of it without
+	/// creating one.
+	/// </summary>
+	public static bool HasInstance
+	{
+		get { return m_instance != null; }
+	}
+
 	public bool IsSignedIn
 	{
 		// A browser session can count as signed in without any token, so both conditions must be
@@ -285,6 +294,11 @@ public sealed class SignInManager : MonoBehaviour
 
 		yield return www;
 
+		if (isSigningIn != null)
+		{
+			isSigningIn(false);
+		}
+
 		bool success = false;
 		bool loginHasError = false;
 		string loginErrorMessage = null;
@@ -340,6 +354,7 @@ public sealed class SignInManager : MonoBehaviour
 		{
 			LogUtil.Error("SignInManager::SignIn(): " + e.Message);
 		}
+		www.Dispose();
 		
 		if (!success)
 		{

@@ -71,10 +71,11 @@ public class UploadData : MonoBehaviour
             form.AddBinaryData("screenShot", bytes, "screenshot.png", "image/png");
         }
         {
-            var url = "http://log.example/levelviewer.php";
+            var url = "https://log.example/levelviewer.php";
             var www = new WWW(url, form);
             // Waits for the POST to finish; the response and any error are not read.
             yield return www;
+            www.Dispose();
         }
     }
 }

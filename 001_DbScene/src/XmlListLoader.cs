@@ -31,10 +31,20 @@ public class XmlListLoader : AbstractListProvider
 
         // The list is emptied on any sign-in or sign-out so another account's projects are never
         // shown.
-        SignInManager.Instance.onSignInStateChange += (bool isSignedIn) =>
+        SignInManager.Instance.onSignInStateChange += OnSignInStateChange;
+    }
+
+    private void OnSignInStateChange(bool isSignedIn)
+    {
+        m_list.Clear();
+    }
+
+    private void OnDestroy()
+    {
+        if (SignInManager.HasInstance)
         {
-            m_list.Clear();
-        };
+            SignInManager.Instance.onSignInStateChange -= OnSignInStateChange;
+        }
     }
 
 	public void AllowReload()

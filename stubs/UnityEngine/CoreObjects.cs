@@ -258,6 +258,7 @@ namespace UnityEngine
 		public static void print(object message) { Debug.Log(message); }
 
 		public Coroutine StartCoroutine(IEnumerator routine) { return Engine.StartCoroutine(this, routine); }
+		public void StopAllCoroutines() { foreach (var co in m_coroutines.ToArray()) Engine.StopCoroutine(co); }
 	}
 
 	public class Transform : Component, IEnumerable

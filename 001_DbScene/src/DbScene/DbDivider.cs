@@ -141,7 +141,7 @@ namespace DbScene
         private void CreateRailings(XMLMiniReader.XMLNode dividerData)
         {
             // No RAILING_KEY means no railing; a railing whose Init throws ArgumentException is
-            // logged and left out, while the divider itself is still built.
+            // logged and dropped, while the divider itself is still built.
             if (dividerData.GetValue("RAILING_KEY>0>_text") == null) return;
 
             try
@@ -152,6 +152,7 @@ namespace DbScene
             }
             catch (ArgumentException ex)
             {
+                m_railing = null;
                 LogUtil.Error("Failed to create railing. Exception: " + ex);
             }
         }

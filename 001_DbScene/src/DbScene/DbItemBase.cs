@@ -279,8 +279,8 @@ namespace DbScene
         protected override void TransformDependentPreparations()
         {
             base.TransformDependentPreparations();
-            // Assumes a product loader was set; with none this dereferences null.
-            m_dbProductLoader.ReadyToClone(this);
+            if (m_dbProductLoader != null)
+                m_dbProductLoader.ReadyToClone(this);
         }
 
         protected GameObject CloneAndAdd(GameObject asset, Transform parentTransform)

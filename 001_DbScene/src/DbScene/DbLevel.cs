@@ -300,10 +300,10 @@ namespace DbScene
             if (geometry != null)
             {
                 CreatePoints(geometry);
-                // The cut height is dropped when it is above the lowest point height. This must
+                // The cut height is dropped when it is above the highest point height. This must
                 // run after CreatePoints has set that height and before walls and zones read
                 // m_cutHeight.
-                if (m_cutHeight != null && m_cutHeight.Value > m_lowestPointHeight)
+                if (m_cutHeight != null && m_cutHeight.Value > m_highestPointHeight)
                     m_cutHeight = null;    // Don't apply cut height unless it will have effect anywhere on the level.
                 // Zones look up their line by ID in m_dbLines, so dividers and walls must be
                 // created before CreateZones.

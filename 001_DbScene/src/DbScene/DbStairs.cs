@@ -165,6 +165,7 @@ namespace DbScene
             }
 
             // create a box around the stairs (only if stairs don't go out of this zone)
+            m_planes.Clear();
             if( !m_goesUp )
             {
                 // create the box for the stair area.  there are 3 surfaces that need

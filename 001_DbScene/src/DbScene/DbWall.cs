@@ -160,6 +160,8 @@ namespace DbScene
 		protected override void ExtractData(XMLMiniReader.XMLNode wallData)
 		{
 			base.ExtractData(wallData);
+			// A wall with an end below the cut height keeps its own top, as MaxWallHeight does.
+			if (m_cutHeight != null && m_cutHeight.Value > Mathf.Min(P1.Height, P2.Height)) m_cutHeight = null;
 
 			// Extract thickness data
 			Thickness = Convert.ToSingle(wallData.GetValue("THICKNESS>0>_text") ?? "0") * DbScene.DbBase.ScaleFactor;
@@ -354,8 +356,8 @@ namespace DbScene
 						(m_topAboveStripPlaneRight != null && m_topAboveStripPlaneRight.NormalVector == Vector3.zero)) {
 						// Ceiling plane is sticking out somewhere between the two endpoints of this wall
 						// The fold should be treated as a separate plane and not mixed with ceiling planes at the ends
-						m_topAboveStripPlaneRight = new SimplePlane(q * suright.Zone.CeilingPlane.NormalVector, Vector3.up * suright.Zone.CeilingPlane.CalculatePointHeightOnPlane(P1.Vec));
-						m_topAboveStripPlaneLeft = new SimplePlane(q * suleft.Zone.CeilingPlane.NormalVector, Vector3.up * suleft.Zone.CeilingPlane.CalculatePointHeightOnPlane(P1.Vec));
+						m_topAboveStripPlaneRight = new SimplePlane(q * suright.Zone.CeilingPlane.NormalVector, Vector3.up * (suright.Zone.CeilingPlane.CalculatePointHeightOnPlane(P1.Vec) - Elevation));
+						m_topAboveStripPlaneLeft = new SimplePlane(q * suleft.Zone.CeilingPlane.NormalVector, Vector3.up * (suleft.Zone.CeilingPlane.CalculatePointHeightOnPlane(P1.Vec) - Elevation));
 					}
 				}
 
