@@ -77,8 +77,8 @@ namespace DbScene
 		{
 			get
 			{
-				// If wall has cut height and it is lower than any of its endpoint's height use that as wall height
-				float h = (m_cutHeight != null && m_cutHeight.Value <= Mathf.Min(P1.Height, P2.Height)) ? m_cutHeight.Value : Mathf.Max(P1.Height, P2.Height);
+				// A cut height is kept only where it is at or below both endpoints' heights (ExtractData), and is then the wall height
+				float h = m_cutHeight != null ? m_cutHeight.Value : Mathf.Max(P1.Height, P2.Height);
 				// Return relative height
 				return h - Elevation;
 			}
@@ -160,7 +160,7 @@ namespace DbScene
 		protected override void ExtractData(XMLMiniReader.XMLNode wallData)
 		{
 			base.ExtractData(wallData);
-			// A wall with an end below the cut height keeps its own top, as MaxWallHeight does.
+			// A wall with an end below the cut height keeps its own top; elsewhere the cut is the top.
 			if (m_cutHeight != null && m_cutHeight.Value > Mathf.Min(P1.Height, P2.Height)) m_cutHeight = null;
 
 			// Extract thickness data
