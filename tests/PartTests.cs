@@ -4,7 +4,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The helper jobs of 002_part.
+// The helper jobs: time, sizes, matrices and exceptions.
 public class PartTests
 {
 	[Fact]

@@ -59,7 +59,7 @@ namespace UnityEngine
 			Console.WriteLine("OpenURL " + url);
 		}
 
-		/// <summary>VIEWER_DATA_PATH, else &lt;repo&gt;/001_DbScene/src found above the current or the program's folder.</summary>
+		/// <summary>VIEWER_DATA_PATH, else &lt;repo&gt;/src found above the current or the program's folder.</summary>
 		public static string dataPath
 		{
 			get
@@ -70,7 +70,7 @@ namespace UnityEngine
 				{
 					for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
 					{
-						if (Directory.Exists(Path.Combine(d.FullName, "001_DbScene"))) return Path.Combine(d.FullName, "001_DbScene", "src");
+						if (File.Exists(Path.Combine(d.FullName, "Viewer.csproj"))) return Path.Combine(d.FullName, "src");
 					}
 				}
 				// The build's own repository (tests run from an output folder outside it).
