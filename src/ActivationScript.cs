@@ -792,8 +792,8 @@ public class ActivationScript : MonoBehaviour
 			else {
 				controller.transform.localPosition = previousController.transform.localPosition;
 				// Change into direction into from orientation
-				float last_x = previousController.transform.localEulerAngles.y * Mathf.Deg2Rad;
-				Vector3 dir = new Vector3( Mathf.Sin( last_x ), 0.0f, Mathf.Cos( last_x ) );
+				float lastYaw = previousController.transform.localEulerAngles.y * Mathf.Deg2Rad;
+				Vector3 dir = new Vector3( Mathf.Sin( lastYaw ), 0.0f, Mathf.Cos( lastYaw ) );
 				controller.GetComponent<ThirdPersonControllerMod>().SetMoveDirection( dir );
 			}
 		}

@@ -16,12 +16,12 @@ public class KeyboardLook : MonoBehaviour
 		if (shiftPressed)
 		{
 			// Gather the axes and invert them
-			float deltaMouseX = Input.GetAxis ("Vertical") * tiltSensitivity * Time.deltaTime;
-			if (Mathf.Abs(deltaMouseX) > 0.005f)
+			float deltaTilt = Input.GetAxis ("Vertical") * tiltSensitivity * Time.deltaTime;
+			if (Mathf.Abs(deltaTilt) > 0.005f)
 			{
 				Vector3 euler = transform.localEulerAngles;
 				
-				euler.x -= deltaMouseX;
+				euler.x -= deltaTilt;
 				
 				// Unity gives angles in 0 to 360, so they are moved to -180 to 180 before
 				// clamping, making 350 read as -10.

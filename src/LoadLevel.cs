@@ -86,9 +86,7 @@ public class LoadLevel : MonoBehaviour
 			{
 				// Convert.ToBoolean accepts only "true" or "false" in any case. Other text keeps
 				// the current debug mode.
-				bool setDebugMode = System.Convert.ToBoolean(debugMode);
-				
-				LogUtil.DebugMode = setDebugMode;
+				LogUtil.DebugMode = System.Convert.ToBoolean(debugMode);
 			} 
 			catch (System.FormatException)
 			{
@@ -193,12 +191,12 @@ public class LoadLevel : MonoBehaviour
 	float? m_wallHeight;
 	public void SetWallHeight(string wallHeight)
 	{
-		int tmp = 0;
-		if (int.TryParse(wallHeight, out tmp))
+		int height = 0;
+		if (int.TryParse(wallHeight, out height))
 		{
 			// The input is an integer in unscaled units, converted to scene units. Invalid input
 			// leaves any earlier height unchanged, and null means none was given.
-			m_wallHeight = tmp * DbScene.DbBase.ScaleFactor;
+			m_wallHeight = height * DbScene.DbBase.ScaleFactor;
 		}
 		else
 		{
@@ -241,11 +239,11 @@ public class LoadLevel : MonoBehaviour
 
 	public void GetCamera()
 	{
-		ActivationScript.StateType tmp = m_activationScript.GetCurrentState(true);
+		ActivationScript.StateType state = m_activationScript.GetCurrentState(true);
 		// The reply is x and z in unscaled units and a heading in whole degrees within 0..359,
 		// mirrored from Unity's yaw. For example, a yaw of 90 gives 270, and a yaw of 0 gives 360
 		// % 360 = 0.
-		Application.ExternalCall("GetCameraCallback", Mathf.RoundToInt(tmp.firstPosition.x / DbScene.DbBase.ScaleFactor), Mathf.RoundToInt(tmp.firstPosition.z / DbScene.DbBase.ScaleFactor), Mathf.RoundToInt(360.0f - tmp.firstEulerAngles.y) % 360);
+		Application.ExternalCall("GetCameraCallback", Mathf.RoundToInt(state.firstPosition.x / DbScene.DbBase.ScaleFactor), Mathf.RoundToInt(state.firstPosition.z / DbScene.DbBase.ScaleFactor), Mathf.RoundToInt(360.0f - state.firstEulerAngles.y) % 360);
 	}
 	
 	

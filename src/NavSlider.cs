@@ -105,8 +105,7 @@ public class NavSlider : MonoBehaviour {
         if (MultiTouchEnabled) {
             float fingerDistance = -1.0f;
             if(Input.touchCount == 2 && m_currentFallthroughPresses == 2) {
-                Touch t0 = Input.GetTouch(0);
-                fingerDistance = Vector2.Distance(Input.GetTouch(1).position, t0.position);
+                fingerDistance = Vector2.Distance(Input.GetTouch(1).position, Input.GetTouch(0).position);
             }
             if (fingerDistance >= 0.0f) {
                 if(m_prevFingerDistance < 0.0f) {

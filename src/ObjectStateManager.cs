@@ -29,15 +29,15 @@ public class ObjectStateManager : MonoBehaviour {
         m_draggablePanel = NGUITools.FindInParents<UIDraggablePanel>(m_tableOfObjects.gameObject);
         
         // Gather initial states if we are going to have to toggle them
-        foreach (GameObject go0 in m_toggleWhenSignedIn) {
-            Init (go0);
+        foreach (GameObject go in m_toggleWhenSignedIn) {
+            Init (go);
         }
         if (m_toggleWhenSignedIn.Count > 0) {
             SignInManager.Instance.onSignInStateChange += CheckSigninState;
         }
 
-        foreach (GameObject go1 in m_toggleWhenPlanner) {
-            Init (go1);
+        foreach (GameObject go in m_toggleWhenPlanner) {
+            Init (go);
         }
         if (m_toggleWhenPlanner.Count > 0) {
             LoadLevel.onIsPlannerChanged += CheckIsPlanner;

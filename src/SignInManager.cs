@@ -524,13 +524,13 @@ public sealed class SignInManager : MonoBehaviour
 		}
 
 		// Grab the values from the facebook graph api
-		string fbID = (string)((IDictionary<string, object>) graphResult.ResultDictionary)["id"];
-		string fbName = (string)((IDictionary<string, object>) graphResult.ResultDictionary)["name"];
+		string fbID = (string)graphResult.ResultDictionary["id"];
+		string fbName = (string)graphResult.ResultDictionary["name"];
 		string fbEmail = null;
-		if(((IDictionary<string, object>) graphResult.ResultDictionary).ContainsKey("email")){
-			fbEmail = (string)((IDictionary<string, object>) graphResult.ResultDictionary)["email"];
+		if(graphResult.ResultDictionary.ContainsKey("email")){
+			fbEmail = (string)graphResult.ResultDictionary["email"];
 		}
-		string fbToken = (string)((IDictionary<string, object>) graphResult.ResultDictionary)["token_for_business"];
+		string fbToken = (string)graphResult.ResultDictionary["token_for_business"];
 		// Check the values to make sure it exists
 		if (string.IsNullOrEmpty (fbID)) {
 			// Checks run one after another, so the last missing field decides the reported code.

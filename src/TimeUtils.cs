@@ -11,9 +11,8 @@ public static class TimeUtils
         try
         {
             // Needs exactly fourteen digits, year through second, with no separators.
-            DateTime dateTime = DateTime.ParseExact(timestamp, "yyyyMMddHHmmss", 
+            return DateTime.ParseExact(timestamp, "yyyyMMddHHmmss", 
                 CultureInfo.InvariantCulture);
-            return dateTime;
         }
         catch (ArgumentNullException ex)
         {

@@ -103,9 +103,7 @@ namespace DbScene
             floorVertices.Add(move + floorVertex2);
             floorVertices.Add(move + floorVertex2 - floorVertex3);
             floorVertices.Add(move - floorVertex3);
-            MaterialUsageBase matFloor = ColorUsage.STRIP;
-            bool ccw = true;
-            AddSurface(new TessPlane(floorVertices, true, "wall", "underfloor_strip_ccw_divider" + Id, matFloor, Vector2.zero, null, ccw));
+            AddSurface(new TessPlane(floorVertices, true, "wall", "underfloor_strip_ccw_divider" + Id, ColorUsage.STRIP, Vector2.zero, null, true));
 
             if (m_railing != null)
             {

@@ -103,8 +103,7 @@ namespace DbScene
             // by the children.
             m_absoluteScale = new Vector3(Mathf.Abs(newScale.x), Mathf.Abs(newScale.y), Mathf.Abs(newScale.z));
           
-            Vector3 scale = new Vector3(Mathf.Sign(newScale.x), Mathf.Sign(newScale.y), Mathf.Sign(newScale.z));
-            return scale;
+            return new Vector3(Mathf.Sign(newScale.x), Mathf.Sign(newScale.y), Mathf.Sign(newScale.z));
         }
         
         protected override void ExtractData(XMLMiniReader.XMLNode doorOnWall)

@@ -102,8 +102,7 @@ namespace DbScene
             // Outside every zone, the floor height falls back to 0.
             var floorHeight = dbZone != null ? dbZone.FloorHeight : 0f;
             var cameraPos = new Vector3(pos.x, floorHeight, pos.y);
-            var createdLevel = new CreatedLevel(MainTransform, bounds, CameraPosition, CameraRotation, cameraPos);
-            return createdLevel;
+            return new CreatedLevel(MainTransform, bounds, CameraPosition, CameraRotation, cameraPos);
         }
 
         /// <summary>
@@ -420,10 +419,10 @@ namespace DbScene
 
                 if (valid)
                 {
-                    var x = fp.GetValue("POINT>0>HEIGHT>0>_text");
+                    var heightStr = fp.GetValue("POINT>0>HEIGHT>0>_text");
                     // A point with no height of its own takes the level's ceiling height. This is
                     // why ExtractLevelDetails must run before CreatePoints.
-                    var height = x != null ? Convert.ToSingle(x) * ScaleFactor : DefaultCeilingHeight;
+                    var height = heightStr != null ? Convert.ToSingle(heightStr) * ScaleFactor : DefaultCeilingHeight;
                     m_lowestPointHeight = Mathf.Min(m_lowestPointHeight, height);
                     m_highestPointHeight = Mathf.Max(m_highestPointHeight, height);
                     m_dbPoints[id] = new DbPoint(pos, height);
@@ -742,9 +741,9 @@ namespace DbScene
                         throw new ArgumentException("No line with ID == " + id + ", skipping zone");
 
                     WhichSide side = Utils.ToWhichSide(zone.GetValue("WHICH_SIDE>0>_text"));
-                    // Without a cut height the zone is built in strip-only mode.
-                    bool justAddStrips = !m_cutHeight.HasValue;
-                    var z = new DbZone(this, m_dbLines[id].GetSide(side), justAddStrips);
+                    // With a cut height the zone's ceiling is left out.
+                    bool allowCeiling = !m_cutHeight.HasValue;
+                    var z = new DbZone(this, m_dbLines[id].GetSide(side), allowCeiling);
                     z.Init(zone);
                     z.FloorStrip = FloorStrip;
                     z.CeilingStrip = CeilingStrip;

@@ -100,8 +100,7 @@ namespace DbScene
         public override Material GetUnityMaterial()
         {
             // This returns null when no loader is set.
-            Material material = m_dbProductLoader != null ? m_dbProductLoader.GetMaterial(this.MaterialKey) : null;
-            return material;
+            return m_dbProductLoader != null ? m_dbProductLoader.GetMaterial(this.MaterialKey) : null;
         }
 
         /// <summary>

@@ -130,7 +130,7 @@ namespace DbScene
         }
 
         /// <returns>Scaled size of this item.</returns>
-        protected override UnityEngine.Vector3 ReadScaledSize(XMLMiniReader.XMLNode dividerData)
+        protected override UnityEngine.Vector3 ReadScaledSize(XMLMiniReader.XMLNode parentNode)
         {
             // The size comes from the asset's Width rather than from the XML.
             return UnityEngine.Vector3.zero;

@@ -311,7 +311,7 @@ namespace DbScene
             // A regular ceiling faces downward, so its normal is negated; a super-zone top faces
             // upward.
             m_ceilingplanes.Add(new TessPlane(vertices3D, (isSuperzoneTop ? ceilingPlane.NormalVector : -ceilingPlane.NormalVector) ,baseName, baseNameWithZone + Id, 
-                isSuperzoneTop ? (MaterialUsageBase)ColorUsage.WALLTOP : CeilingMaterial, new Vector2(vertices3D[0].x, vertices3D[0].z), vertices3DInterior, false));
+                isSuperzoneTop ? ColorUsage.WALLTOP : CeilingMaterial, new Vector2(vertices3D[0].x, vertices3D[0].z), vertices3DInterior, false));
         }
     }
 }
