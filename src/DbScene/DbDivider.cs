@@ -48,7 +48,7 @@ namespace DbScene
             CreateRailings(dividerData);
         }
 
-        protected override int GetPreparationOrder() { return 5; }
+        protected override int GetPreparationOrder() { return (int)PreparationOrder.DbDivider; }
 
         protected override void PrepareSelf()
         {

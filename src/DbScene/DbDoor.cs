@@ -75,7 +75,7 @@ namespace DbScene
             return base.GetTransformName(origName) + "_Door";
         }
                  
-        protected override int GetPreparationOrder() { return 8; }
+        protected override int GetPreparationOrder() { return (int)PreparationOrder.DbDoor; }
 
         protected override void PrepareBeforeParent()
         {

@@ -132,6 +132,6 @@ namespace DbScene
         /// <summary>
         /// Prepared after doors (8) and dividers (5).
         /// </summary>
-        protected override int GetPreparationOrder() { return 11; }
+        protected override int GetPreparationOrder() { return (int)PreparationOrder.DbFloorItem; }
     }
 }

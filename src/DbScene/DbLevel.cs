@@ -326,7 +326,7 @@ namespace DbScene
 
         protected override int GetPreparationOrder()
         {
-            return 1;
+            return (int)PreparationOrder.DbLevel;
         }
 
         protected override void PrepareSelf()

@@ -119,8 +119,8 @@ namespace DbScene
         /// <returns>Order this item should be updated.</returns>
         protected override int GetPreparationOrder()
         {
-            // Openings are prepared before railings, which return 10.
-            return 9;
+            // Openings are prepared before railings.
+            return (int)PreparationOrder.DbOpening;
         }
 	}
 }

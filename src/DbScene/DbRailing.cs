@@ -146,8 +146,8 @@ namespace DbScene
         /// <returns>Order this item should be updated.</returns>
         protected override int GetPreparationOrder()
         {
-            // Railings are prepared after openings, which return 9.
-            return 10;
+            // Railings are prepared after openings.
+            return (int)PreparationOrder.DbRailing;
         }
 
         protected override void PrepareSelf()

@@ -352,7 +352,7 @@ namespace DbScene
         {
             // The preparation order puts stairs third. The floor zones must already exist so
             // FindZone can give a floor height.
-            return 3;
+            return (int)PreparationOrder.DbStairs;
         }
 
         protected override void CreateMesh()

@@ -196,7 +196,7 @@ namespace DbScene
 		/// <summary> Extracts needed point from level using given node </summary>
 		protected override DbPoint GetP2(XMLMiniReader.XMLNode wallData) { return (TheParent.GetDbPoint(Convert.ToUInt64(wallData.GetValue("ENDS_AT>0>_text")))); }
 		/// <summary> Number greater is prepared later </summary> 
-		protected override int GetPreparationOrder() { return 6; }
+		protected override int GetPreparationOrder() { return (int)PreparationOrder.DbWall; }
 		/// <summary> Performs the preparation done by DbItem </summary> 
 		protected override void PrepareSelf()
 		{

@@ -60,7 +60,7 @@ namespace DbScene
 
         protected override int GetPreparationOrder()
         {
-            return 7;
+            return (int)PreparationOrder.DbWindow;
         }
 
         protected override Vector3 GetScale()

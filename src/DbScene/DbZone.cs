@@ -170,7 +170,7 @@ namespace DbScene
 
         protected override int GetPreparationOrder()
         {
-            return 4;
+            return (int)PreparationOrder.DbZone;
         }
 
         protected override void PrepareSelf()
