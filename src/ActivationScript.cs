@@ -453,9 +453,9 @@ public class ActivationScript : MonoBehaviour
 		else if( m_callWhenConnected != null ) {
 			// The queue is cleared before it is invoked. A callback that calls CheckConnectivity
 			// again therefore queues fresh work instead of re-running the current batch.
-			Action temp = m_callWhenConnected;
+			Action callbacks = m_callWhenConnected;
 			m_callWhenConnected = null;
-			temp();
+			callbacks();
 		}
 	}
 
@@ -553,9 +553,7 @@ public class ActivationScript : MonoBehaviour
 		m_overlayCamera.enabled = true;
 		m_mediaViewCamera.enabled = true;
 
-		string envFromPrefs = UrlManager.GetSavedEnvironment();
-
-		UrlManager.Environment = envFromPrefs;
+		UrlManager.Environment = UrlManager.GetSavedEnvironment();
 		LogUtil.Debug("started with env:"+UrlManager.Environment);
 
 		// Both calls queue their work if offline, and both run together once the network returns.
@@ -901,9 +899,9 @@ public class ActivationScript : MonoBehaviour
 		Vector3 euler = new Vector3( 0.0f, personRot, 0.0f );
 		// personRot is in degrees. It gives the Euler yaw, a radian rotation for SetStart, and the
 		// same XZ direction as in UpdatePersonMode.
-		float y = personRot * Mathf.Deg2Rad;
-		Vector3 rot = new Vector3( 0.0f, y, 0.0f );
-		Vector3 dir = new Vector3( Mathf.Sin( y ), 0.0f, Mathf.Cos( y ) );
+		float yaw = personRot * Mathf.Deg2Rad;
+		Vector3 rot = new Vector3( 0.0f, yaw, 0.0f );
+		Vector3 dir = new Vector3( Mathf.Sin( yaw ), 0.0f, Mathf.Cos( yaw ) );
 
 		m_firstPersonController.transform.localPosition = personPos;
 		m_firstPersonController.transform.localEulerAngles = euler;

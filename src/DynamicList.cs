@@ -249,9 +249,9 @@ public class DynamicList : MonoBehaviour {
 		ListItemScript currSelected = go.GetComponent<ListItemScript>();
         m_selectedListItems.Add(currSelected);
 		foreach (ListItemScript currButton in m_selectedListItems) {
-			ListItemScript.ListItemStruct x = currButton.Entry;
-			x.Selected = ReferenceEquals(currButton, currSelected);
-			currButton.Entry = x;
+			ListItemScript.ListItemStruct entry = currButton.Entry;
+			entry.Selected = ReferenceEquals(currButton, currSelected);
+			currButton.Entry = entry;
 		}
         m_selectedListItems.Clear();
         m_selectedListItems.Add(currSelected);

@@ -226,8 +226,8 @@ public class ListItemScript : MonoBehaviour {
 		m_maxTextureSize = m_texture != null ? m_texture.cachedTransform.localScale : Vector3.zero;
 		
 		if(m_background != null){
-			Vector3 p = m_background.transform.localScale;
-			m_background.transform.localScale = new Vector3(p.x, m_backgroundHeight, p.z);
+			Vector3 scale = m_background.transform.localScale;
+			m_background.transform.localScale = new Vector3(scale.x, m_backgroundHeight, scale.z);
 		}
 		
 		UpdateListItem();
@@ -256,9 +256,9 @@ public class ListItemScript : MonoBehaviour {
 			}
 			realTextureSize.z = 1.0f;
 			m_texture.cachedTransform.localScale = realTextureSize;
-			Vector3 e = m_texture.cachedTransform.localPosition;
-			e.x = XCoordOnLeftSideOfTexture(0.5f);
-			m_texture.cachedTransform.localPosition = e;
+			Vector3 pos = m_texture.cachedTransform.localPosition;
+			pos.x = XCoordOnLeftSideOfTexture(0.5f);
+			m_texture.cachedTransform.localPosition = pos;
 		}
 	}
 	

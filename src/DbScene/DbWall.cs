@@ -610,22 +610,22 @@ namespace DbScene
 			SimplePlane[] thickWallFaces = new SimplePlane[] { bottomPlane.CreateDisplaced(thickness), topPlane.CreateDisplaced(-thickness) };
 
 			// Calculate the line properties
-			Vector3 lNormal = p1 - p0;
+			Vector3 lineDir = p1 - p0;
 
 			// Get the length-params for the cut points
 			List<float> lineInsideParams = new List<float>(6); // At most two wallFace cut points and four end vertex cut points
 			lineInsideParams.Add(0);
 			lineInsideParams.Add(1);
 			// Compare with wall end planes
-			if (lNormal.x != 0) { // Cannot be "parallel" to face plane
-				lineInsideParams.Add((area1 - p0.x) / lNormal.x);
-				lineInsideParams.Add((area2 - p0.x) / lNormal.x);
+			if (lineDir.x != 0) { // Cannot be "parallel" to face plane
+				lineInsideParams.Add((area1 - p0.x) / lineDir.x);
+				lineInsideParams.Add((area2 - p0.x) / lineDir.x);
 			}
 			// Compare with wall face planes
-			foreach (SimplePlane faceNormal in wallFaces) {
-				float lineToFaceAngle = Vector3.Dot(faceNormal.NormalVector, lNormal);
+			foreach (SimplePlane wallFace in wallFaces) {
+				float lineToFaceAngle = Vector3.Dot(wallFace.NormalVector, lineDir);
 				if (lineToFaceAngle != 0) { // Cannot be "parallel" to face plane
-					lineInsideParams.Add(Vector3.Dot(faceNormal.NormalVector, faceNormal.P0 - p0) / lineToFaceAngle);
+					lineInsideParams.Add(Vector3.Dot(wallFace.NormalVector, wallFace.P0 - p0) / lineToFaceAngle);
 				}
 			}
 
@@ -639,7 +639,7 @@ namespace DbScene
 				// Filter out the parameters that have already been considered
 				// Also filter out the points that wouldn't cut the wall segment
 				if (param >= 0 && param <= 1 && !cutInsideParams.Contains(param)) {
-					Vector3 p = p0 + param * lNormal;
+					Vector3 p = p0 + param * lineDir;
 					float h = thickWallFaces[0].CalculatePointHeightOnPlane(new Vector2(p.x, p.z));
 					float H = thickWallFaces[1].CalculatePointHeightOnPlane(new Vector2(p.x, p.z));
 					if (p.x >= thickArea1 && p.x <= thickArea2 && p.y >= h && p.y <= H) {
@@ -662,8 +662,8 @@ namespace DbScene
 			}
 
 			// p1 is set before p0 because both are computed from the original p0.
-			p1 = p0 + (pA * lNormal);
-			p0 = p0 + (pa * lNormal);
+			p1 = p0 + (pA * lineDir);
+			p0 = p0 + (pa * lineDir);
 
 			return true;
 		}
@@ -710,9 +710,9 @@ namespace DbScene
 						insideHole.Add(p0c);
 						insideHole.Add(p0b);
 
-						Vector3 normal = p1 - p0;
+						Vector3 edgeDir = p1 - p0;
 						// The normal is the edge direction turned a quarter turn in the XY plane.
-						Vector3 normalLeft = new Vector3(normal.y, -normal.x, 0);
+						Vector3 normalLeft = new Vector3(edgeDir.y, -edgeDir.x, 0);
 						AddSurface(new TessPlane(insideHole, normalLeft, "wall", theName + j + name, c, vertOff, null, flipFace));
 					}
 				}
