@@ -351,9 +351,9 @@ namespace DbScene
             // Materials given on the level take precedence; only when they are absent is the
             // profile node used. The profile's kitchen keys carry an underscore that the level
             // keys lack.
-            ExteriorWallMaterial = Utils.CreateMaterialOrColor(levelDetails, "EXTERIOR_WALL_", 0);
+            ExteriorWallMaterial = Utils.CreateMaterialOrColor(levelDetails, "EXTERIOR_WALL_", MaterialUsageBase.SELF_ILLUM_WALL);
             if (ExteriorWallMaterial == null)
-                ExteriorWallMaterial = DbMaterialUsage.CreateMaterial(m_profileNode, "EXTERIOR_WALL_", 0);
+                ExteriorWallMaterial = DbMaterialUsage.CreateMaterial(m_profileNode, "EXTERIOR_WALL_", MaterialUsageBase.SELF_ILLUM_WALL);
 
             KitchenTopMaterial = Utils.CreateMaterialOrColor(levelDetails, "KITCHENTOP_", 0);
             if (KitchenTopMaterial == null)

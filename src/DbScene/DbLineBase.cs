@@ -24,10 +24,10 @@ namespace DbScene
         public DbLineBase(DbLevel dbParent) : base(dbParent)
         {
             // initialize sides
-            m_side[0] = new DbLineSide(this, WhichSide.Left);
+            m_side[(int)WhichSide.Left] = new DbLineSide(this, WhichSide.Left);
             // Both sides are created here, so GetSide never returns null; their SideUnit stays
             // null until it is assigned from outside.
-            m_side[1] = new DbLineSide(this, WhichSide.Right);
+            m_side[(int)WhichSide.Right] = new DbLineSide(this, WhichSide.Right);
             Elevation = 0f;
         }
 
@@ -150,10 +150,10 @@ namespace DbScene
         public float GetElevationFromZone(bool useMax)
         {
             // get zones on respective side (may be 0)
-            DbZone leftZone = m_side[0].SideUnit.Zone;
+            DbZone leftZone = m_side[(int)WhichSide.Left].SideUnit.Zone;
             // SideUnit is read without a null check, so this throws if a side has no SideUnit yet.
             // GetZone reports that case with a clear error.
-            DbZone rightZone = m_side[1].SideUnit.Zone;
+            DbZone rightZone = m_side[(int)WhichSide.Right].SideUnit.Zone;
 
             // determine return value
             if (leftZone == null) // no zone on left side --> return from right zone (may be zero, too)

@@ -184,7 +184,7 @@ namespace DbScene
 			// Extract color id data
 			string colorId = wallData.GetValue("WALL_TOP_COLOR>0>_text");
 			if (!String.IsNullOrEmpty(colorId)) {
-				m_topColor = new ColorUsage(colorId, 0);
+				m_topColor = new ColorUsage(colorId, MaterialUsageBase.SELF_ILLUM_WALL);
 			}
 		}
 		/// <summary> Returns the name for the game object that will be created from this item </summary> 
@@ -301,7 +301,7 @@ namespace DbScene
 		}
 		private void SetMaterial(WhichSide whichSide, XMLMiniReader.XMLNode side)
 		{
-			m_material[(int)whichSide] = Utils.CreateMaterialOrColor(side, string.Empty, 0f);
+			m_material[(int)whichSide] = Utils.CreateMaterialOrColor(side, string.Empty, MaterialUsageBase.SELF_ILLUM_WALL);
 		}
 		/// <summary>
 		/// An explicit side material wins. Otherwise the adjoining zone's wall material is used,
